@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Braretec.Common.Data;
+using MITEVEX.Common.Data;
 using Braretec.Common.Logging;
 using Braretec.Logging.Windows;
 using MITEVEX.Common.Enums;
@@ -236,8 +236,8 @@ internal class CyretixService : BackgroundService
                     // Update the database's schema if necessary.
                     db.Database.OpenConnection();
                     Assembly assembly = Assembly.GetExecutingAssembly();
-                    const string preUpdateFormat = "CYRETIX.Service.Data.Schema_Scripts.Update_{VERSION}.sqlite";
-                    Schema.UpdateSchema(db, assembly, preUpdateFormat,
+                    const string preUpdateFormat = "CYRETIX.Service.Data.Schema_Scripts.Update_{Version}.sqlite";
+                    SchemaUpdater.UpdateSchema(db, assembly, preUpdateFormat,
                         () =>
                         {
                             const string versionQuery = @"
@@ -247,7 +247,6 @@ internal class CyretixService : BackgroundService
         ";
                             return db.Database.SqlQueryRaw<int>(versionQuery).ToArray()[0];
                         },
-                        script => db.Database.ExecuteSqlRaw(script),
                         schemaVersion => db.Database.ExecuteSqlRaw(@"
           INSERT OR REPLACE INTO Schema (Id, DatabaseSchemaVersion)
           VALUES (0, {0});

@@ -103,7 +103,7 @@ namespace CYRETIX.Service
                     _requestManager.CallerMachineId = parameters.Repository.MachineId;
 
                     var machineInfo = _machineInfoProvider.GetLocalMachineInfo();
-                    var upsertStatus = parameters.Repository.UpsertMachineInformation(machineInfo).StatusCode;
+                    var upsertStatus = parameters.Repository.UpsertMachineInformation(machineInfo).Item2;
                     if (upsertStatus.IsErrorCode())
                     {
                         Log.Error("An error occurred while attempting to upsert the local machine information to the repository. Status: {Status}", upsertStatus);
@@ -174,7 +174,7 @@ namespace CYRETIX.Service
 
                         mitevexStatus = await _requestManager.GetInstallationPackageAsync(
                             productVersion.InstallPackage.PackageId,
-                            ignoreBlockedByUpdate: ignoreBlockedByUpdate
+                            allowAutomaticInstalls: ignoreBlockedByUpdate
                             );
                         bulkStatuses.Add(productVersion, mitevexStatus);
                     }
@@ -252,7 +252,7 @@ namespace CYRETIX.Service
                             SuppressAppExitNotification = true,
                         };
 
-                        mitevexStatus = await _cyretixManager.InstallUpdateAsync((int)InstallRequestType.Update, updateRequest);
+                        mitevexStatus = await _cyretixManager.InstallUpdateAsync((int)InstallRequestType.Update, updateRequest, null);
                         bulkStatuses.Add(productVersion, mitevexStatus);
                     }
 
@@ -317,7 +317,7 @@ namespace CYRETIX.Service
                     _requestManager.RequestId = parameters.RequestId;
                     _requestManager.CallerMachineId = parameters.Repository.MachineId;
 
-                    (var uploadStatuses, var mitevexStatus) = await _requestManager.UploadInactiveLogFiles(onlyCurrentMachine: false);
+                    (var uploadStatuses, var mitevexStatus) = await _requestManager.UploadInactiveLogFiles(propagate: false);
                     if (mitevexStatus.IsErrorCode())
                     {
                         Log.Error($"An error occurred while attempting to upload logs to the server. Status: {{Status}}", mitevexStatus);

@@ -9,7 +9,7 @@ using MITEVEX.Common;
 using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
 using MITEVEX.Common.Http;
-using MITEVEX.Common.Http.MitevexStream;
+using static MITEVEX.Common.Http.MitevexStream;
 using MITEVEX.Common.Http.Request;
 using MITEVEX.Common.Installation.Enums;
 using MITEVEX.Common.Models;
@@ -169,7 +169,7 @@ namespace CYRETIX.Service.Http
             var response = await RespondAsync(async () =>
             {
                 // Notify centrally managed resources to remove any information related to this CYRETIX instance
-                var status = await _requestManager.ResetCyretixAsync(options, removeSelf: true);
+                var status = await _requestManager.ResetCyretixAsync(options, requireUpload: true);
                 if (status.IsErrorCode())
                     return Result(status);
 
@@ -414,7 +414,7 @@ namespace CYRETIX.Service.Http
                 async () =>
                 {
                     // Reset data directory and remove old interop and sync data
-                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.DeleteAllWhileKeepingSelf, false);
+                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.All, false);
                     if (status.IsErrorCode())
                         return Result(MitevexStatusCode.CYRETIX_ResetFailed_ConnectAborted);
 
@@ -435,7 +435,7 @@ namespace CYRETIX.Service.Http
                 async () =>
                 {
                     // Reset data directory and remove old interop and sync data
-                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.DeleteAllWhileKeepingSelf, false);
+                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.All, false);
                     if (status.IsErrorCode())
                         return Result(MitevexStatusCode.CYRETIX_ResetFailed_ConnectAborted);
 
@@ -456,7 +456,7 @@ namespace CYRETIX.Service.Http
                 async () =>
                 {
                     // Reset data directory and remove old interop and sync data
-                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.DeleteAllWhileKeepingSelf, false);
+                    var status = await _requestManager.ResetCyretixAsync(CyretixResetOptions.All, false);
                     if (status.IsErrorCode())
                         return Result(MitevexStatusCode.CYRETIX_ResetFailed_ConnectAborted);
 
@@ -923,7 +923,7 @@ namespace CYRETIX.Service.Http
                 new object[] { packageId },
                 () =>
                 {
-                    var (installPackage, status) = _cache.GetPackage(packageId, isReadonly: true);
+                    var (installPackage, status) = _cache.GetPackage(packageId, mustBeDownloaded: true);
                     if (status.IsErrorCode())
                     {
                         var result = HttpResult.FromWorker(async (channel, headerCallback) =>
@@ -995,7 +995,7 @@ namespace CYRETIX.Service.Http
                                     return status;
                                 }
 
-                                var (installPackage, status2) = _cache.GetPackage(installRequest.PackageId!.Value, isReadonly: false);
+                                var (installPackage, status2) = _cache.GetPackage(installRequest.PackageId!.Value, mustBeDownloaded: false);
                                 if (status2.IsErrorCode())
                                     return status2;
 
@@ -1059,7 +1059,7 @@ namespace CYRETIX.Service.Http
                             }
                             
                             // Validate and record the download
-                            (installRequest.InstallPackage, status) = _cache.GetPackage(installRequest.PackageId.Value, isReadonly: true);
+                            (installRequest.InstallPackage, status) = _cache.GetPackage(installRequest.PackageId.Value, mustBeDownloaded: true);
                             if (status.IsErrorCode())
                             {
                                 Log.Error("An error occurred while attempting to retrieve from the cache the package that was just downloaded. Status: {Status}", status);

@@ -72,7 +72,7 @@ namespace MITEVEX.Common.Models
 
             p.UseShellExecute = true;
             p.CreateNoWindow = false;
-            p.WindowStyle = installMode == Installation.Enums.InstallMode.SilentInstall ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
+            p.WindowStyle = newInstallMode == Installation.Enums.InstallMode.SilentInstall ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
 
             return p;
         }

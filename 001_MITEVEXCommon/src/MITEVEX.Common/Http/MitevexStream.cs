@@ -37,8 +37,7 @@ public static class MitevexStream
     /// </summary>
     private static async Task<bool> ReadExactlyAsync(Stream stream, byte[] buffer, int bytesToRead, CancellationToken cancellationToken)
     {
-        if (buffer.Length < bytesToRead)
-            buffer = new byte[bytesToRead];
+        ArgumentOutOfRangeException.ThrowIfLessThan(buffer.Length, bytesToRead); // a new local buffer would never reach the caller
         
         return await stream.ReadAtLeastAsync(buffer.AsMemory(0, bytesToRead), bytesToRead, false, cancellationToken) == bytesToRead;
     }
@@ -84,7 +83,7 @@ public static class MitevexStream
                         received += chunk;
                     }
                     
-                    buffersCallback(buffer.AsMemory(0, contentLength));
+                    buffersCallback(buffer.AsMemory(0, contentLength).ToArray()); // a copy: the buffer is reused for the next segment
                     break;
 
                 case (byte)SegmentType.EndOfStream:
@@ -171,9 +170,9 @@ public static class MitevexStream
         {
             StatusTask = Task.Run(async () =>
             {
-                var statusCode = await worker(ItemChannel);
-                ItemChannel.Writer.Complete();
-                return statusCode;
+                try { return await worker(ItemChannel); }
+                catch (Exception ex) { Log.Error(ex, "The MITEVEX Stream worker failed."); return MitevexStatusCode.Error_Exception; }
+                finally { ItemChannel.Writer.Complete(); }
             });
         }
     }
@@ -184,14 +183,16 @@ public static class MitevexStream
         public readonly Task<MitevexStatusCode> StatusTask;
 
         public Dictionary<string, string>? Headers;
+        /// <summary>Completed by the header callback, or with no headers when the worker ends without calling it.</summary>
+        public readonly TaskCompletionSource<Dictionary<string, string>?> HeadersReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
     
         public Worker(Func<Channel<Memory<byte>>, Action<Dictionary<string, string>>, Task<MitevexStatusCode>> worker)
         {
             StatusTask = Task.Run(async () =>
             {
-                var statusCode = await worker(BufferChannel, headers => Headers = headers);
-                BufferChannel.Writer.Complete();
-                return statusCode;
+                try { return await worker(BufferChannel, headers => HeadersReady.TrySetResult(Headers = headers)); }
+                catch (Exception ex) { Log.Error(ex, "The MITEVEX Stream worker failed."); return MitevexStatusCode.Error_Exception; }
+                finally { BufferChannel.Writer.Complete(); HeadersReady.TrySetResult(Headers); }
             });
         }
     }
@@ -202,6 +203,8 @@ public static class MitevexStream
         private readonly Task<MitevexStatusCode>? _statusTask;
         private readonly Dictionary<string, string>? _headers;
         private readonly CancellationToken _ct;
+        /// <summary>Headers that a worker hands over later; awaited before the response starts.</summary>
+        private Task<Dictionary<string, string>?>? HeadersTask { get; init; }
 
         public HttpResult(IAsyncEnumerable<Memory<byte>> source, Task<MitevexStatusCode>? statusTask, Dictionary<string, string>? headers, CancellationToken cancellationToken)
         {
@@ -219,9 +222,10 @@ public static class MitevexStream
             response.StatusCode = 261;
             response.ContentType = "application/octet-stream";
 
-            if (_headers is not null)
+            var headers = HeadersTask is null ? _headers : await HeadersTask;
+            if (headers is not null)
             {
-                foreach (var (key, value) in _headers)
+                foreach (var (key, value) in headers)
                     response.Headers.Append(key, value);
             }
             
@@ -242,12 +246,13 @@ public static class MitevexStream
                 throw new FileNotFoundException("The provided file does not exist.", packageInfo.FilePath);
             
             var fs = new FileStream(packageInfo.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            packageInfo.FilePath = null;
+            var packageInfoJson = JsonSerializer.SerializeToNode(packageInfo)!; // the caller's (cached) object keeps its FilePath
+            packageInfoJson[nameof(packageInfo.FilePath)] = null;
 
             var headers = new Dictionary<string, string>
             {
-                ["mitevex-install-package-info"] = JsonSerializer.Serialize(packageInfo),
-                ["mitevex-file-size-bytes"] = fs.Length.ToString()
+                [MitevexHeaders.InstallPackageInfo] = packageInfoJson.ToJsonString(),
+                [MitevexHeaders.FileSizeBytes] = fs.Length.ToString()
             };
             
             return new HttpResult(fs.EnumerateStream(), null, headers, cancellationToken);
@@ -260,8 +265,14 @@ public static class MitevexStream
         
         public static HttpResult FromWorker(Worker worker, CancellationToken cancellationToken)
         {
-            return new HttpResult(worker.BufferChannel.Reader.ReadAllAsync(cancellationToken), worker.StatusTask, worker.Headers, cancellationToken);
+            return new HttpResult(worker.BufferChannel.Reader.ReadAllAsync(cancellationToken), worker.StatusTask, null, cancellationToken) { HeadersTask = worker.HeadersReady.Task };
         }
+
+        public static HttpResult FromWorker<T>(Func<Channel<T>, Task<MitevexStatusCode>> worker, CancellationToken cancellationToken) where T : IMitevexStreamSerializable<T>
+            => FromWorker(new Worker<T>(worker), cancellationToken);
+
+        public static HttpResult FromWorker(Func<Channel<Memory<byte>>, Action<Dictionary<string, string>>, Task<MitevexStatusCode>> worker, CancellationToken cancellationToken)
+            => FromWorker(new Worker(worker), cancellationToken);
     }
 
     public class MemoryReader(Memory<byte> buffer, int offset = 0)
@@ -279,7 +290,7 @@ public static class MitevexStream
             
             var size = Marshal.SizeOf(value);
             
-            if (!MemoryMarshal.TryRead(Buffer.Slice(Position, size).Span, out value))
+            if (!MemoryMarshal.TryRead(Buffer.Span[Position..], out value)) // false when fewer bytes remain
                 return false;
 
             Position += size;
@@ -295,6 +306,9 @@ public static class MitevexStream
             
             if (stringByteLength == 0)
                 return true;
+
+            if (Buffer.Length - Position < stringByteLength)
+                return false;
             
             value = Encoding.UTF8.GetString(Buffer.Slice(Position, stringByteLength).Span);
             Position += stringByteLength;

@@ -7,7 +7,7 @@ namespace MITEVEX.Common.Models
         public string Name { get; set; }
         public Version Version { get; set; }
         public string Description { get; set; }
-        public string FilePath { get; set; }
+        public string? FilePath { get; set; }
         public DateTime CreateDateTimeUtc { get; set; }
         public byte[] Crc32Hash { get; set; }
 
@@ -16,7 +16,7 @@ namespace MITEVEX.Common.Models
 
         }
 
-        public InstallPackageInformationDto(Guid packageId, ProductDto product, string name, string description, Version version, string filePath, DateTime createDateTimeUtc, byte[] crc32Hash = null)
+        public InstallPackageInformationDto(Guid packageId, ProductDto product, string name, string description, Version version, string? filePath, DateTime createDateTimeUtc, byte[] crc32Hash = null)
         {
             PackageId = packageId;
             Product = product;

@@ -11,8 +11,8 @@ public class ProductVersionDto : ValueEquatable
 
 	public ProductVersionDto(
 		ProductDto product, 
-		InstallPackageInformationDto installPackage,
-		DateTime? releaseDateTimeUtc,
+		InstallPackageInformationDto? installPackage = null,
+		DateTime? releaseDateTimeUtc = null,
 		IEnumerable<ProductLicenseDto>? productLicenses = null,
 		LicenseValidationMapDto? licenseValidationMap = null,
 		IEnumerable<ProductVersionManagementDto>? managementRules = null,

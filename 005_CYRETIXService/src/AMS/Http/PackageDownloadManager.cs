@@ -218,7 +218,7 @@ public sealed class PackageDownloadManager
 
                     installRequest.CyretixMachineId = CallerMachineId!.Value;
                     var installStatus = await _cyretixManager.InstallUpdateAsync(
-                        requestId: 1,
+                        callingProductId: 1,
                         installRequest,
                         HandleProgressNotificationAsync);
 

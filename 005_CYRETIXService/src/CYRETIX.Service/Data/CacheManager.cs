@@ -307,7 +307,7 @@ namespace CYRETIX.Service.Data
             return (productVersion, result);
         }
 
-        public (IEnumerable<ProductVersionDto>?, MitevexStatusCode) GetLatestProductVersions(Boolean mustBeDownloaded)
+        public (IEnumerable<ProductVersionDto>?, MitevexStatusCode) GetLatestProductVersions(Boolean mustBeDownloaded = false)
         {
             var repo = _provider.GetRequiredService<ICyretixRepository>();
 

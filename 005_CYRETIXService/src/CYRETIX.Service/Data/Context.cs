@@ -1,6 +1,7 @@
 using CYRETIX.Service.Data.Tables;
 using CYRETIX.Service.Data.Tables.Licensing;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Attribute = CYRETIX.Service.Data.Tables.Licensing.Attribute;
 
 namespace CYRETIX.Service.Data
@@ -36,6 +37,14 @@ namespace CYRETIX.Service.Data
 
 		#endregion
 		public virtual DbSet<Schema> Schemata { get; set; }
+
+		/// <summary>
+		/// Stores <see cref="Version"/> properties as text (e.g. "1.2.3.4"), so they can be compared in queries.
+		/// </summary>
+		protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+			=> configurationBuilder.Properties<Version>().HaveConversion<VersionToStringConverter>();
+
+		private sealed class VersionToStringConverter() : ValueConverter<Version, string>(v => v.ToString(), s => Version.Parse(s));
 		
 		protected override void OnModelCreating(ModelBuilder modelBuilder)
 		{

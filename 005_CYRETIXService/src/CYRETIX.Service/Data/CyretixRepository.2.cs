@@ -153,7 +153,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
     }
 
-    public (InstallPackageInformationDto? installPackageInformation, MitevexStatusCode status)
+    public (InstallPackageInformationDto? installPackageInformationDto, MitevexStatusCode statusCode)
         GetInstallPackageInformation(Guid packageId)
     {
         try
@@ -186,7 +186,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
     }
 
-    public (InstallPackageInformationDto? installPackageInformation, MitevexStatusCode status)
+    public (InstallPackageInformationDto? installPackageInformationDto, MitevexStatusCode statusCode)
         GetInstallPackageInformation(int productId, Version version)
     {
         try
@@ -215,13 +215,13 @@ public partial class CyretixRepository : ICyretixRepository
         catch (Exception e)
         {
             Log.Error(e,
-                "An error occurred while attempting to get InstallPackageInformation with ProductId: {{ProductId}} and Version: {{Version}}",
+                "An error occurred while attempting to get InstallPackageInformation with ProductId: {ProductId} and Version: {Version}",
                 productId, version);
             return (null, MitevexStatusCode.DbError);
         }
     }
 
-    public (InstallPackageInformationDto? installPackageInformation, MitevexStatusCode status)
+    public (InstallPackageInformationDto? installPackageInformationDto, MitevexStatusCode statusCode)
         GetLatestInstallPackageInformation(int productId)
     {
         try
@@ -257,7 +257,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
     }
 
-    public (InstallPackageInformationDto? installPackageInformation, MitevexStatusCode status)
+    public (InstallPackageInformationDto? installPackageInformationDto, MitevexStatusCode statusCode)
         GetInstalledInstallPackageInformation(int productId)
     {
         try

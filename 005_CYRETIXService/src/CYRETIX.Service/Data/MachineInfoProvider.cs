@@ -22,10 +22,10 @@ namespace CYRETIX.Service.Data
             return new MachineInformationDto
             (
                 machineId: env.MachineId,
-                role: env.CyretixRole,
+                cyretixRole: env.CyretixRole,
                 cyretixParentMachineId: env.LocalMachineInfo?.CyretixParentMachineId,
                 lastSyncDateTimeUtc: env.LocalMachineInfo?.LastSyncDateTimeUtc,
-                hardwareInfo: HardwareInfoProvider.LocalHardwareInfo
+                hardwareInformation: HardwareInfoProvider.LocalHardwareInfo
             );
         }
 

@@ -1147,7 +1147,7 @@ public class RequestManager
                         return overallStatus;
                 }
 
-                if (options.HasFlag(CyretixResetOptions.ResetProducts))
+                if (options.HasFlag(CyretixResetOptions.Products))
                 {
                     var (appData, appDataStatus) = await SynchronizeProductApplicationDataAsync();
 
@@ -1175,7 +1175,7 @@ public class RequestManager
 
 
             // === Step 2: Reset Configuration ===
-            if (options.HasFlag(CyretixResetOptions.ResetConfiguration))
+            if (options.HasFlag(CyretixResetOptions.Config))
             {
                 // CYRETIX Configuration
                 var status = this._cyretixManager.ResetConfiguration();
@@ -1198,7 +1198,7 @@ public class RequestManager
             }
 
             // === Step 3: Reset Products ===
-            if (options.HasFlag(CyretixResetOptions.ResetProducts))
+            if (options.HasFlag(CyretixResetOptions.Products))
             {
                 var status = repo.ResetProducts();
                 if (status.IsErrorCode())
@@ -1216,7 +1216,7 @@ public class RequestManager
                     overallStatus = status;
                 }
 
-                if (options.HasFlag(CyretixResetOptions.ResetProductLicenses))
+                if (options.HasFlag(CyretixResetOptions.Licenses))
                 {
                     status = repo.ResetProductLicenses();
                     if (status.IsErrorCode())

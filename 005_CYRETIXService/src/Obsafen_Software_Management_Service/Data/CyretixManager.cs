@@ -231,7 +231,7 @@ public class CyretixManager
                 Log.Error("An error occurred while attempting to get the entities registered with the machine. Status: {Status}", statusCode);
             }
 
-            (var cachedVersions, statusCode) = _cache.GetLatestProductVersions(dataIsFromMitevex: false);
+            (var cachedVersions, statusCode) = _cache.GetLatestProductVersions(mustBeDownloaded: false);
 
             if (statusCode.IsErrorCode())
             {
@@ -492,7 +492,7 @@ public class CyretixManager
                         continue;
                     }
 
-                    finalProductVersion = new ProductVersionDto(product);
+                    finalProductVersion = new ProductVersionDto(product, null, null);
                 }
                 else
                 {

@@ -29,7 +29,7 @@ public static class ModelConverters
                             string.IsNullOrEmpty(dbo.BaseBoardManufacturer) ? null : dbo.BaseBoardManufacturer,
                             string.IsNullOrEmpty(dbo.BaseBoardProduct) ? null : dbo.BaseBoardProduct,
                             string.IsNullOrEmpty(dbo.BaseBoardVersion) ? null : dbo.BaseBoardVersion,
-                            dbo.PhysicalMemoryBytes
+                            (long)dbo.PhysicalMemoryBytes
                     )
             );
 

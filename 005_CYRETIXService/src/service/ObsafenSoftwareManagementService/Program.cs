@@ -7,8 +7,8 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
-        AppDomain.CurrentDomain.UnhandledException += Braretec.Common.Logging.ExceptionLogger.LogUnhandledException;
-        TaskScheduler.UnobservedTaskException += Braretec.Common.Logging.ExceptionLogger.LogUnobservedTaskException;
+        AppDomain.CurrentDomain.UnhandledException += MITEVEX.Common.Extensions.ExceptionLogging.HandleUnhandledException;
+        TaskScheduler.UnobservedTaskException += MITEVEX.Common.Extensions.ExceptionLogging.HandleUnobservedTaskException;
 
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddHostedService<CyretixService>();

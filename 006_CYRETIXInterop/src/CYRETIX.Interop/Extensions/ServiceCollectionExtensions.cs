@@ -18,6 +18,7 @@ namespace CYRETIX.Interop.Extensions
         {
             services.AddSingleton<ICyretixCommunication, CyretixWindowsCommunication>();
             services.AddSingleton<ICyretixRequests>((provider) => CyretixRequestService.Create(productId, provider));
+            services.AddSingleton(provider => (ICyretixUiRequests)provider.GetRequiredService<ICyretixRequests>());
             return services;
         }
     }

@@ -6,6 +6,6 @@ namespace CYRETIX.Interop.Extensions;
 
 public static class ServiceProviderExtensions
 {
-    public static IServiceCollection AddCyretixServices(this IServiceCollection services, int productId)
+    public static IServiceCollection AddCyretixServices(IServiceCollection services, int productId)
         => services.AddSingleton<ICyretixRequests>(p => CyretixRequestService.Create(productId, p));
 }

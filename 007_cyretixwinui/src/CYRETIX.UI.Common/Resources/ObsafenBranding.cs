@@ -2,7 +2,7 @@ using System.Windows.Media;
 using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
 using MITEVEX.Common.Models;
-using Telerik.Windows.Controls.Windows11Palette;
+using static Telerik.Windows.Controls.Windows11Palette;
 
 namespace CYRETIX.UI.Resources;
 

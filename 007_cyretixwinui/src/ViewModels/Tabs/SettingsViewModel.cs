@@ -35,12 +35,21 @@ public partial class SettingsViewModel : BaseViewModel
 
         _debugTab = new DeferredTabItemViewModel("Debug",
             () => conditionalViewModelFactory.Create(
-                App.Current.Services.GetRequiredService<ConfigurationSettingsViewModel>(),
+                App.Current.Services.GetRequiredService<DebugSettingsViewModel>(),
                 App.Current.Services.GetRequiredService<DisconnectedViewModel>(),
                 GetCyretixState)
         );
+        TabItems =
+        [
+            new DeferredTabItemViewModel("Configuration", () => conditionalViewModelFactory.Create(
+                App.Current.Services.GetRequiredService<ConfigurationSettingsViewModel>(),
+                App.Current.Services.GetRequiredService<DisconnectedViewModel>(),
+                GetCyretixState)),
+            new DeferredTabItemViewModel("Advanced", () => App.Current.Services.GetRequiredService<AdvancedSettingsViewModel>())
+        ];
 
         State.PropertyChanged += State_PropertyChanged;
+        State_PropertyChanged(this, new PropertyChangedEventArgs(nameof(ObservableCyretixState.SupportMode)));
     }
 
     private void State_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -99,7 +99,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "An error occurred while attempting to reset InstallationPackageInformation and related entities.");
+            Log.Error(ex, "An error occurred while attempting to delete outdated InstallationPackageInformation entities.");
             return MitevexStatusCode.UnknownError;
         }
     }
@@ -141,7 +141,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "An error occurred while attempting to delete outdated InstallationPackageInformation entities.");
+            Log.Error(ex, "An error occurred while attempting to reset InstallationPackageInformation and related entities.");
             return MitevexStatusCode.UnknownError;
         }
     }

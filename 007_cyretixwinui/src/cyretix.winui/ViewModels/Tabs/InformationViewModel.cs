@@ -25,8 +25,8 @@ public partial class InformationViewModel : BaseViewModel
             string domain = WMI.Domain;
             string workgroup = WMI.Workgroup;
 
-            // Dynamically set the heading and value for the view.
-            if (!string.IsNullOrWhiteSpace(domain))
+            // Dynamically set the heading and value for the view. WMI gives the workgroup as the domain outside a domain.
+            if (string.IsNullOrWhiteSpace(workgroup))
             {
                 DomainWorkgroupHeading = "Domain";
                 DomainWorkgroupValue = domain;

@@ -86,7 +86,7 @@ public partial class SoftwareViewModel : BaseViewModel
                     .Select(r => r.Version)
                     .Distinct();
                 ProductVersionDto? selected = releasesGroup.Value
-                    .Where(r => expectedVersions.Contains(r.InstallPackage.Version))
+                    .Where(r => expectedVersions.Contains(r.InstallPackage?.Version))
                     .MaxBy(r => r.ReleaseDateTimeUtc);
                 if (selected != null)
                     ClearMisses(selected);
@@ -151,6 +151,9 @@ public partial class SoftwareViewModel : BaseViewModel
             }
         }
 
+        if (ProductCards != null)
+            foreach (ProductCardViewModel productCard in ProductCards)
+                productCard.Dispose();
         ProductCards = productCardCollection
             .OrderByDescending(productCard => productCard.InstalledAndUpgradeAvailable)
             .ThenByDescending(productCard => productCard.ProductIsInstalled)

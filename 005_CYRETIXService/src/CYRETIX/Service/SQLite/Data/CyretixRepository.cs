@@ -105,7 +105,7 @@ public partial class CyretixRepository : ICyretixRepository
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "An error occurred while attempting to upsert a product license.");
+            Log.Error(ex, "An error occurred while attempting to upsert product application data.");
             return MitevexStatusCode.FatalError_Application;
         }
     }
@@ -115,7 +115,7 @@ public partial class CyretixRepository : ICyretixRepository
     /// </summary>
     /// <param name="productId">The ID of the product to which the product application data belongs.</param>
     /// <param name="machineId">The ID of the machine to which the product application data belongs.</param>
-    public (ProductApplicationDataDto? ProductAppData, MitevexStatusCode StatusCode) GetLatestProductApplicationData(int productId, Guid? machineId)
+    public (ProductApplicationDataDto? productAppDataDto, MitevexStatusCode statusCode) GetLatestProductApplicationData(int productId, Guid? machineId)
     {
         try
         {
@@ -159,7 +159,7 @@ public partial class CyretixRepository : ICyretixRepository
     /// <summary>
     /// Retrieves a list of product app data that hasn't been synced with the server.
     /// </summary>
-    public (IEnumerable<ProductApplicationDataDto>? ProductAppData, MitevexStatusCode StatusCode) GetOutOfSyncProductAppData()
+    public (IEnumerable<ProductApplicationDataDto>? productAppDataDtos, MitevexStatusCode statusCode) GetOutOfSyncProductAppData()
     {
         try
         {

@@ -57,7 +57,7 @@ namespace CYRETIX.Service.Data {
             }
             catch(Exception e) {
                 Log.Error(e, "An error occurred while attempting to report that a machine has synced. MachineId: {MachineId}", machineId);
-                return default;
+                return MitevexStatusCode.StatusGenericError;
             }
         }
         /// <inheritdoc />
@@ -121,7 +121,7 @@ namespace CYRETIX.Service.Data {
             }
         }
         /// <inheritdoc />
-        public (ProductFamilyDto? Dto, MitevexStatusCode Status) GetProductFamily(int productId) {
+        public (ProductFamilyDto? productFamilyDto, MitevexStatusCode statusCode) GetProductFamily(int productId) {
             try {
                 Log.Verbose("CyretixRepository.GetProductFamily was called. ProductId: {ProductId}", productId);
                 using var scope = _provider.CreateScope();
@@ -264,11 +264,18 @@ namespace CYRETIX.Service.Data {
                 Log.Verbose("CyretixRepository.SetProductLocalVersion was called. ProductId: {ProductId}, Version: {Version}", productId, version);
                 using var scope = _provider.CreateScope();
                 using var db = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
+                // Get the product or create it as a stub (the product version refers to it)
+                var (product, productGetStatus) = GetProductOrStub(db, productId);
+                if(productGetStatus.IsErrorCode()) {
+                    return productGetStatus;
+                }
                 // Get or create the product version information for the product
                 var versionDbo = db.ProductVersions.TryGetEntity(dbo => dbo.Id == productId, out bool found) ?? new();
                 versionDbo.Id = productId;
                 versionDbo.InstalledVersion = version;
-                versionDbo.HistoryVersion = version;
+                if(version is not null) {
+                    versionDbo.HistoryVersion = version;
+                }
                 // If the product version was not found, add it to the database
                 if(!found) {
                     db.ProductVersions.Add(versionDbo);
@@ -281,11 +288,6 @@ namespace CYRETIX.Service.Data {
                     Log.Error(dbInsertExc, "An error occurred while attempting to insert a DBO into the database. ProductVersion: {@ProductVersion}", new { versionDbo.Id, versionDbo.InstalledVersion });
                     return MitevexStatusCode.StatusDatabaseUpdateError;
                 }
-                // Get the product or create it as a stub
-                var (product, productGetStatus) = GetProductOrStub(db, productId);
-                if(productGetStatus.IsErrorCode()) {
-                    return productGetStatus;
-                }
                 productGetStatus = ReportInstallationSucceeded(db, productId, version);
                 productGetStatus.IsErrorCode();
                 return productGetStatus;
@@ -296,7 +298,7 @@ namespace CYRETIX.Service.Data {
             }
         }
         /// <inheritdoc />
-        public (ProductDto? Dto, MitevexStatusCode Status) GetProduct(int productId) {
+        public (ProductDto? productDto, MitevexStatusCode statusCode) GetProduct(int productId) {
             try {
                 Log.Verbose("CyretixRepository.GetProduct was called. ProductId: {ProductId}", productId);
                 using var scope = _provider.CreateScope();
@@ -322,7 +324,7 @@ namespace CYRETIX.Service.Data {
             }
         }
         /// <inheritdoc />
-        public (IEnumerable<ProductDto>? Dtos, MitevexStatusCode Status) GetAllProducts() {
+        public (IEnumerable<ProductDto>? productDtos, MitevexStatusCode statusCode) GetAllProducts() {
             try {
                 Log.Verbose("CyretixRepository.GetAllProducts was called.");
                 using var scope = _provider.CreateScope();

@@ -12,7 +12,7 @@ namespace CYRETIX.Service.Data.Interfaces
         string? CyretixParentUrl { get; set; }
         string? CyretixParentToken { get; set; }
         ConnectionCodeDto? ConnectionCode { get; set; }
-        MachineInformationDto LocalMachineInfo { get; }
+        MachineInformationDto? LocalMachineInfo { get; }
         bool IsInitialized { get; }
         bool IsRegistered { get; }
         bool IsParent { get; }

@@ -199,6 +199,8 @@ public partial class ProductCardViewModel : BaseViewModel
         }
 
         InstallUpdate.Command.NotifyCanExecuteChanged();
+        ModifyApp.Command.NotifyCanExecuteChanged();
+        UninstallApp.Command.NotifyCanExecuteChanged();
     }
 
     private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

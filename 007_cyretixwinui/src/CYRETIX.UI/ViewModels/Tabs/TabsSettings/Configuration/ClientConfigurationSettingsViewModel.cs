@@ -13,7 +13,7 @@ namespace CYRETIX.UI.ViewModels.Tabs.TabsSettings.Configuration
     public partial class ClientConfigurationSettingsViewModel : BaseViewModel
     {
         [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ConnectToParentWithConnectionCodeCommand))]
-        private string _connectionCode = "";
+        private int _connectionCode;
         [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ConnectToParentWithUriCommand))]
         private string _parentUriHost = "";
         [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ConnectToParentWithUriCommand))]

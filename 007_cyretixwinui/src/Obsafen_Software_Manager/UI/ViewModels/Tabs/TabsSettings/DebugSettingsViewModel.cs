@@ -55,10 +55,10 @@ public partial class DebugSettingsViewModel : BaseViewModel
     #region Methods
     private void UpdateResetOptions()
     {
-        var resetOptions = CyretixResetOptions.None;
+        var resetOptions = CyretixResetOptions.CacheOnly;
         if (IncludeConfiguration)
         {
-            resetOptions |= CyretixResetOptions.Configuration;
+            resetOptions |= CyretixResetOptions.Config;
         }
         if (IncludeProducts)
         {

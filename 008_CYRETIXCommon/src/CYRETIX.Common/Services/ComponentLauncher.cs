@@ -1,0 +1,45 @@
+using System.Diagnostics;
+using MITEVEX.Common.Enums;
+using Serilog;
+
+namespace CYRETIX.Common.Services;
+
+/// <summary>
+///     Starts a CYRETIX component (an executable of <see cref="CyretixEnvironment.Component" />).
+/// </summary>
+public static class ComponentLauncher
+{
+    /// <returns>
+    ///     OK when started, OK_NoAction when a process of the component already runs, FileNotFound when the component is
+    ///     not installed, Failure when it could not be started.
+    /// </returns>
+    public static MitevexStatusCode Start(string componentPath, string? arguments = null)
+    {
+        Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(componentPath));
+        foreach (Process process in running)
+            process.Dispose();
+        if (running.Length > 0)
+            return MitevexStatusCode.OK_NoAction;
+
+        if (!File.Exists(componentPath))
+        {
+            Log.Error("The CYRETIX component {Component} is not installed.", componentPath);
+            return MitevexStatusCode.FileNotFound;
+        }
+
+        try
+        {
+            using Process? process = Process.Start(new ProcessStartInfo(componentPath, arguments ?? "")
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(componentPath)
+            });
+            return process is null ? MitevexStatusCode.Failure : MitevexStatusCode.OK;
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "The CYRETIX component {Component} could not be started.", componentPath);
+            return MitevexStatusCode.Failure;
+        }
+    }
+}

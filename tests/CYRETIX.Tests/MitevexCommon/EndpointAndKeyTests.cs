@@ -1,0 +1,54 @@
+using System.Text.Json;
+using MITEVEX.Common.Authentication;
+using MITEVEX.Common.Http;
+using Xunit;
+
+namespace CYRETIX.Tests.MitevexCommon;
+
+public class EndpointAndKeyTests
+{
+    [Theory]
+    [InlineData("parent-host", "http://parent-host:62110/cyretix/v1/")]
+    [InlineData("10.0.0.7:5000", "http://10.0.0.7:5000/cyretix/v1/")]
+    [InlineData("http://Parent-Host", "http://parent-host:62110/cyretix/v1/")]
+    [InlineData("http://parent-host:8080/some/path", "http://parent-host:8080/cyretix/v1/")]
+    [InlineData("http://parent-host:62111/cyretix/v1/", "http://parent-host:62111/cyretix/v1/")]
+    public void ParentUriIsBuiltFromTheFormsAUserTypes(string typed, string expected)
+    {
+        var parentUri = MitevexEndpointManager.BuildCyretixParentUri(new Uri(typed, UriKind.RelativeOrAbsolute));
+
+        Assert.Equal(expected, parentUri.ToString());
+        Assert.Equal(parentUri, new MitevexEndpointManager("http://127.0.0.1:62100", MitevexEndpointManager.Origin(parentUri)).CyretixParentUri);
+    }
+
+    [Fact]
+    public void OriginsAndTheMitevexControllerUri()
+    {
+        var endpoints = new MitevexEndpointManager("127.0.0.1:62100/", null);
+
+        Assert.Equal("http://127.0.0.1:62100/mitevex/v1/", endpoints.MitevexControllerUri!.ToString());
+        Assert.Null(endpoints.CyretixParentUri);
+        Assert.Equal("http://127.0.0.1:62100", MitevexEndpointManager.Origin(endpoints.MitevexControllerUri));
+        Assert.Equal(MitevexEndpointManager.Origin(endpoints.MitevexControllerUri), MitevexEndpointManager.Origin("http://127.0.0.1:62100"));
+        Assert.Equal(string.Empty, MitevexEndpointManager.Origin((string?)null));
+        Assert.Equal(new Uri("http://host:62110/"), MitevexEndpointManager.BuildOrigin("http", "host", 62110));
+    }
+
+    [Fact]
+    public void AKeyMadeByAClientIsValidAfterTravellingAsJson()
+    {
+        var key = JsonSerializer.Deserialize<CyretixKey>(JsonSerializer.Serialize(CyretixKey.Create()));
+        Assert.True(CyretixKey.IsValid(key));
+    }
+
+    [Fact]
+    public void ForgedStaleOrMissingKeysAreInvalid()
+    {
+        var key = CyretixKey.Create();
+
+        Assert.False(CyretixKey.IsValid(null));
+        Assert.False(CyretixKey.IsValid(new CyretixKey { Timestamp = key.Timestamp, Nonce = "other", Signature = key.Signature }));
+        Assert.False(CyretixKey.IsValid(new CyretixKey { Timestamp = key.Timestamp - 600_000, Nonce = key.Nonce, Signature = key.Signature }));
+        Assert.False(CyretixKey.IsValid(new CyretixKey()));
+    }
+}
