@@ -59,7 +59,7 @@ public class MitevexStore
     public const string Audience = "CYRETIX";
     public const string MachineIdClaim = "MachineId";
 
-    private static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web) { WriteIndented = true, ReadCommentHandling = JsonCommentHandling.Skip };
     private readonly string _stateFile;
     private readonly Dictionary<Guid, (InstallPackageInformationDto Info, string FilePath)> _packages = [];
 

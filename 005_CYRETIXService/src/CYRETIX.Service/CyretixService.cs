@@ -215,7 +215,7 @@ internal class CyretixService : BackgroundService
                     try
                     {
                         // Perform a sanity check on the new database file.
-                        using CyretixDbContext dataContext = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
+                        CyretixDbContext dataContext = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
                         dataContext.Database.OpenConnection();
                         Log.Warning("The database was corrupt, but a new one was created. " +
                                     "The user will need to configure CYRETIX again.");

@@ -1125,7 +1125,7 @@ public class RequestManager
             // We'll continue on error, but the overall status will still be returned. Meaning: we can still try to
             // forget about relations/products, regardless of whether we could sync the current data to the server.
             var (installHistories, installHistoriesStatus) = await SynchronizeInstallationHistoryAsync();
-            if (installHistoriesStatus != MitevexStatusCode.Unauthorized)
+            if (installHistoriesStatus != MitevexStatusCode.Unauthorized && installHistoriesStatus != MitevexStatusCode.CyretixNotRegisteredWithMitevexOrCyretixParent)
             {
                 // Check the overall status for issues
                 if (requireUpload)

@@ -542,6 +542,24 @@ public class CyretixManager
             return (null, MitevexStatusCode.Status600UnknownError);
         }
     }
+    /// <summary>
+    ///     After the delay, flushes the logs and ends the service with a failure exit code, so that its service manager
+    ///     (the Windows service recovery, or systemd's Restart=on-failure) starts it again.
+    /// </summary>
+    public MitevexStatusCode CleanupAndRestartAfter(TimeSpan delay)
+    {
+        Log.Information("CYRETIX will restart after Delay: {Delay}", delay);
+
+        _ = Task.Run(async () =>
+        {
+            await Task.Delay(delay);
+            Log.Information("CYRETIX is exiting to be restarted by its service manager.");
+            Log.CloseAndFlush();
+            Environment.Exit(1);
+        });
+
+        return MitevexStatusCode.Status200Ok;
+    }
     #endregion
 
     #region Authentication

@@ -1,35 +1,19 @@
 using System.ComponentModel.DataAnnotations;
 using MITEVEX.Common.Installation.Models;
-using MITEVEX.Common.Configuration;
+using Braretec.Common.Configuration;
 using CYRETIX.Common;
 using Microsoft.Extensions.Configuration;
-using Serilog;
 
 namespace CYRETIX.Service.Configuration;
 
 /// <summary>
 ///     CYRETIX Service Configuration.
 /// </summary>
-public class AppConfig : ConfigurationBase
+public class AppConfig : AppConfiguration
 {
     #region Properties
 
-    public static AppConfig         From(IConfiguration configuration, string? sectionName = null) => new(sectionName == null ? configuration : configuration.GetSection(sectionName));
-    private AppConfig(IConfiguration configuration) : base(configuration) { }
-
-    /// <summary>
-    ///     Binds the configuration onto this object and checks the data annotations of each section.
-    /// </summary>
-    protected override bool ValidateConfigValues()
-    {
-        Configuration.Bind(this);
-        var errors = new List<ValidationResult>();
-        foreach (object section in new object[] { PropertyCache, ConnectionStrings, Http, Intervals, Authentication, Installation, Wmi })
-            Validator.TryValidateObject(section, new ValidationContext(section), errors, validateAllProperties: true);
-        foreach (var error in errors)
-            Log.Error("The configuration value is invalid. Keys: {Keys}, Error: {Error}", error.MemberNames, error.ErrorMessage);
-        return errors.Count == 0;
-    }
+    public static AppConfig         From(IConfiguration configuration, string? sectionName = null) => From<AppConfig>(configuration, sectionName);
     public         PropertyCacheConfig PropertyCache            { get; init; } = new();
     public         ConnectionStringsConfig ConnectionStrings    { get; init; } = new();
     public         HttpConfig              Http                 { get; init; } = new();

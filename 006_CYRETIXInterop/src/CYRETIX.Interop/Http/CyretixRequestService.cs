@@ -9,6 +9,7 @@ using CYRETIX.Interop.Http.Options;
 using CYRETIX.Interop.Interfaces;
 using MITEVEX.Common.Authentication;
 using MITEVEX.Common.Enums;
+using MITEVEX.Common.Extensions;
 using MITEVEX.Common.Http;
 using MITEVEX.Common.Installation.Enums;
 using MITEVEX.Common.Models;
@@ -105,7 +106,7 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
         {
             response.Dispose();
             var authStatus = await AuthenticateAsync(controllerUri, requestIdOverride, callerMachineIdOverride);
-            if ((int)authStatus is < 200 or > 299)
+            if (!authStatus.IsSuccessStatusCode())
                 return (null, authStatus);
             return await SendAsync(method, controllerUri, action, content, requestIdOverride, callerMachineIdOverride, streamed, timeout, false);
         }
@@ -215,7 +216,7 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
         while (true)
         {
             var result = await CallAsync<Version>(HttpMethod.Get, LocalControllerUri, "IsAlive", timeout: pollingOptions?.RequestTimeout);
-            if (pollingOptions is null || (int)result.Status is >= 200 and <= 299 || DateTime.UtcNow + pollingOptions.RequestInterval > giveUpAt)
+            if (pollingOptions is null || result.Status.IsSuccessStatusCode() || DateTime.UtcNow + pollingOptions.RequestInterval > giveUpAt)
                 return result;
             await Task.Delay(pollingOptions.RequestInterval);
         }
@@ -223,15 +224,15 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
 
     public async Task<MitevexStatusCode> StartCyretixAsync(bool startUI = false, bool showUI = false)
     {
-        var status = await _provider.GetRequiredService<ICyretixCommunication>().StartCyretixAsync();
-        if ((int)status is < 200 or > 299)
+        var status = await _provider.GetRequiredService<ICyretixCommunication>().StartServiceAsync();
+        if (!status.IsSuccessStatusCode())
             return status;
         status = (await IsCyretixAliveAsync(new PollingOptions())).Status;
-        return startUI && (int)status is >= 200 and <= 299 ? await StartCyretixUiAsync(showUI) : status;
+        return startUI && status.IsSuccessStatusCode() ? await StartCyretixUiAsync(showUI) : status;
     }
 
     public Task<MitevexStatusCode> StartCyretixUiAsync(bool showUI = false)
-        => _provider.GetRequiredService<ICyretixCommunication>().StartCyretixUiAsync(showUI);
+        => _provider.GetRequiredService<ICyretixCommunication>().StartUserInterfaceAsync(showUI);
 
     public Task<(LicenseExpirationDto? LicenseExpirationTime, MitevexStatusCode Status)> GetLicenseExpirationTime(bool propagate = false)
         => CallAsync<LicenseExpirationDto>(HttpMethod.Get, LocalControllerUri, $"GetLicenseExpirationTime?propagate={propagate}");
