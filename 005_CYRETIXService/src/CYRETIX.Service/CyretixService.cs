@@ -356,6 +356,7 @@ internal class CyretixService : BackgroundService
             // Ensure that all logs are written to their sinks (flushed).
             Log.Information("The application has closed.");
             Log.CloseAndFlush();
+            _lifetime.StopApplication();
         }
        
     }

@@ -19,7 +19,7 @@ namespace CYRETIX.Service.Data
     {
         private readonly IServiceProvider _provider;
         private readonly object _cacheLock = new();
-        private bool _isCacheLoaded;
+        private volatile bool _isCacheLoaded;
         private DynamicConfig _config = new();
         private MachineInformation? _localMachineInfoDbo;
         private bool _hasRegisteredEntities;

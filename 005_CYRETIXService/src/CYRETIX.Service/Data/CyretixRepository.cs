@@ -27,7 +27,7 @@ namespace CYRETIX.Service.Data
                 if (LocalMachineInfoDbo is null)
                 {
                     Log.Error($"This instance of CYRETIX must be initialized before it can record installation history.");
-                    return MitevexStatusCode.StatusInternalServerError_License;
+                    return MitevexStatusCode.NOT_INITIALIZED;
                 }
 
                 var localMachine = db.Machines.Single(m =>

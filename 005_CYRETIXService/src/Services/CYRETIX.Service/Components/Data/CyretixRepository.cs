@@ -57,7 +57,7 @@ namespace CYRETIX.Service.Data {
             }
             catch(Exception e) {
                 Log.Error(e, "An error occurred while attempting to report that a machine has synced. MachineId: {MachineId}", machineId);
-                return default;
+                return MitevexStatusCode.StatusGenericError;
             }
         }
         /// <inheritdoc />
@@ -264,11 +264,18 @@ namespace CYRETIX.Service.Data {
                 Log.Verbose("CyretixRepository.SetProductLocalVersion was called. ProductId: {ProductId}, Version: {Version}", productId, version);
                 using var scope = _provider.CreateScope();
                 using var db = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
+                // Get the product or create it as a stub (the product version refers to it)
+                var (product, productGetStatus) = GetProductOrStub(db, productId);
+                if(productGetStatus.IsErrorCode()) {
+                    return productGetStatus;
+                }
                 // Get or create the product version information for the product
                 var versionDbo = db.ProductVersions.TryGetEntity(dbo => dbo.Id == productId, out bool found) ?? new();
                 versionDbo.Id = productId;
                 versionDbo.InstalledVersion = version;
-                versionDbo.HistoryVersion = version;
+                if(version is not null) {
+                    versionDbo.HistoryVersion = version;
+                }
                 // If the product version was not found, add it to the database
                 if(!found) {
                     db.ProductVersions.Add(versionDbo);
@@ -280,11 +287,6 @@ namespace CYRETIX.Service.Data {
                 catch(Exception dbInsertExc) {
                     Log.Error(dbInsertExc, "An error occurred while attempting to insert a DBO into the database. ProductVersion: {@ProductVersion}", new { versionDbo.Id, versionDbo.InstalledVersion });
                     return MitevexStatusCode.StatusDatabaseUpdateError;
-                }
-                // Get the product or create it as a stub
-                var (product, productGetStatus) = GetProductOrStub(db, productId);
-                if(productGetStatus.IsErrorCode()) {
-                    return productGetStatus;
                 }
                 productGetStatus = ReportInstallationSucceeded(db, productId, version);
                 productGetStatus.IsErrorCode();
