@@ -31,9 +31,9 @@ public class ManagementClass : ManagementBaseObject
         string[] compatible = (Read("/proc/device-tree/compatible") ?? "").Split('\0')[0].Split(',', 2);
         return new()
         {
-            ["Manufacturer"] = Read("/sys/class/dmi/id/board_vendor") ?? NullIfEmpty(compatible[0]),
-            ["Product"] = Read("/sys/class/dmi/id/board_name") ?? compatible.ElementAtOrDefault(1),
-            ["Version"] = Read("/sys/class/dmi/id/board_version")
+            ["Manufacturer"] = Read("/sys/class/dmi/id/board_vendor") ?? compatible[0],
+            ["Product"] = Read("/sys/class/dmi/id/board_name") ?? compatible.ElementAtOrDefault(1) ?? "",
+            ["Version"] = Read("/sys/class/dmi/id/board_version") ?? ""
         };
     }
 
@@ -55,8 +55,8 @@ public class ManagementClass : ManagementBaseObject
         string? domain = Read("/proc/sys/kernel/domainname") is { } d && d != "(none)" ? d : null;
         return new()
         {
-            ["Manufacturer"] = Read("/sys/class/dmi/id/sys_vendor"),
-            ["Model"] = Read("/sys/class/dmi/id/product_name"),
+            ["Manufacturer"] = Read("/sys/class/dmi/id/sys_vendor") ?? "",
+            ["Model"] = Read("/sys/class/dmi/id/product_name") ?? "",
             ["TotalPhysicalMemory"] = ulong.Parse(memTotalKb ?? "0") * 1024,
             ["DNSHostName"] = Dns.GetHostName(),
             // As on Windows: a machine in no domain reports its workgroup as Domain and Workgroup.
@@ -64,7 +64,7 @@ public class ManagementClass : ManagementBaseObject
             ["Workgroup"] = domain == null ? "WORKGROUP" : null,
             ["NumberOfLogicalProcessors"] = (uint)Math.Max(cpus.Count, 1),
             ["NumberOfProcessors"] = (uint)Math.Max(cpus.Select(c => c.GetValueOrDefault("physical id")).Distinct().Count(), 1),
-            ["SystemFamily"] = Read("/sys/class/dmi/id/product_family"),
+            ["SystemFamily"] = Read("/sys/class/dmi/id/product_family") ?? "",
             ["Name"] = Environment.MachineName,
             ["UserName"] = Environment.UserName
         };
@@ -82,7 +82,7 @@ public class ManagementClass : ManagementBaseObject
             ["Manufacturer"] = osRelease.GetValueOrDefault("VENDOR_NAME") ?? osRelease.GetValueOrDefault("NAME"),
             ["OSArchitecture"] = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit",
             ["OSLanguage"] = (uint)CultureInfo.InstalledUICulture.LCID,
-            ["SerialNumber"] = null,
+            ["SerialNumber"] = "", // no OS product serial on Linux; WMI answers a string
             ["ServicePackMajorVersion"] = (ushort)0,
             ["ServicePackMinorVersion"] = (ushort)0,
             ["Version"] = osRelease.GetValueOrDefault("VERSION_ID") ?? Environment.OSVersion.Version.ToString(),
