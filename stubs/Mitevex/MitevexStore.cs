@@ -6,6 +6,7 @@ using System.IO.Hashing;
 using System.Security.Cryptography;
 using System.Text.Json;
 using MITEVEX.Common.Models;
+using MITEVEX.Common.Models.Licensing;
 
 namespace Mitevex;
 
@@ -34,6 +35,8 @@ public class VersionEntry
     public string? Package { get; set; }
     public string? Description { get; set; }
     public DateTime ReleaseDateTimeUtc { get; set; }
+    /// <summary>The product whose licence validates this one; with a map and no licence granted, the product is unlicensed.</summary>
+    public LicenseValidationMapDto? LicenseValidationMap { get; set; }
 }
 
 public record Registration(Guid MachineId, int RegistrationCode, EntityDto Entity, string MachineSecret, DateTime RegisteredUtc);
@@ -96,8 +99,8 @@ public class MitevexStore
                     entry.Description ?? product.Description, entry.Version, null, entry.ReleaseDateTimeUtc, crc32);
                 _packages[entry.PackageId] = (info, filePath);
             }
-            // The licence server grants nothing: no licences, no validation map, no rules, no extensions
-            ProductVersions.Add(new ProductVersionDto(product, info, entry.ReleaseDateTimeUtc));
+            // The licence server grants nothing: no licences, no rules, no extensions (only the catalogue's validation maps)
+            ProductVersions.Add(new ProductVersionDto(product, info, entry.ReleaseDateTimeUtc, licenseValidationMap: entry.LicenseValidationMap));
         }
     }
 

@@ -71,7 +71,8 @@ internal class CyretixService : BackgroundService
             builder.Configuration
                 .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false)
-                .AddJsonFile("appsettings.development.json", optional: true);
+                .AddJsonFile("appsettings.development.json", optional: true)
+                .AddEnvironmentVariables(); // as the default builder orders them: the machine's variables (Http__MitevexUrl, ...) win over the files
 
             // Add resources that can be cancelled when the host is requesting the app to shut off.
             builder.Services.AddSingleton(_ => CancellationTokenSource.CreateLinkedTokenSource(ct));
@@ -129,7 +130,7 @@ internal class CyretixService : BackgroundService
             builder.Services.AddSingleton<MitevexMachineIdMiddleware>();
 
             // Add controller services.
-            builder.Services.AddControllers();
+            builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true); // the DTOs' non-nullable members may be null or empty (e.g. hardware information)
 
             // Setup ApiVerisoning.
             // Add a configuration action so that the API version is hard-coded and the request will not fail.

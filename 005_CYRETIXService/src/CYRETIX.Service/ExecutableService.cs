@@ -252,7 +252,10 @@ namespace CYRETIX.Service
                             SuppressAppExitNotification = true,
                         };
 
+                        var startTime = DateTime.UtcNow;
                         mitevexStatus = await _cyretixManager.InstallUpdateAsync((int)InstallRequestType.Update, updateRequest, null);
+                        if (mitevexStatus.IsSuccessStatusCode()) // as InstallUpdate does: else the next run installs it again
+                            parameters.Repository.RecordNewInstallation(updateRequest.PackageId!.Value, startTime);
                         bulkStatuses.Add(productVersion, mitevexStatus);
                     }
 

@@ -337,8 +337,9 @@ namespace CYRETIX.Service.Http
 
                         // Remove sync results for logs that were not included in the request
                         var filePaths = files.Select(file => file.FileName).ToList();
-                        syncResult.RemoveAll(uploadStatus => !filePaths.Contains(uploadStatus.Item)
+                        syncResult.RemoveAll(uploadStatus => !filePaths.Contains(Path.GetFileName(uploadStatus.Item))
                     );
+                        syncResult.ForEach(uploadStatus => uploadStatus.Item = Path.GetFileName(uploadStatus.Item)); // the caller knows its files by name
                     }
 
                     return Ok(syncResult);
@@ -541,11 +542,11 @@ namespace CYRETIX.Service.Http
                 && status.IsSuccessStatusCode()
                 && status != MitevexStatusCode.OK_NoAction)
                 {
+                    var executable = _provider.GetRequiredService<ExecutableService>();
                     _ = Task
                         .Run(async () =>
                         {
                             // Trigger product installation history upload immediately
-                            var executable = _provider.GetRequiredService<ExecutableService>();
                             await executable.UploadInstallationHistory.ExecuteNowAsync(_cts.Token);
                             await executable.UploadMachineSyncTimes.ExecuteNowAsync(_cts.Token);
                         });
@@ -578,7 +579,7 @@ namespace CYRETIX.Service.Http
                     if (status.IsErrorCode())
                         return Result(status);
 
-                    installedVersion = packageVersions.SingleOrDefault(pv => pv.Product.ProductId == productId)?.InstallPackage?.Version;
+                    installedVersion = packageVersions.Where(pv => pv.Product.ProductId == productId).Max(pv => pv.InstallPackage?.Version);
                 }
                 else
                 {
@@ -973,7 +974,7 @@ namespace CYRETIX.Service.Http
                         var status = _cache.AssertPackage(ref installRequest, false);
 
                         // Package could not be found locally while uninstalling a known product, so record it as no longer installed
-                        if (status == MitevexStatusCode.CYRETIX_InstallPackage_PackageNotFound
+                        if (status is MitevexStatusCode.CYRETIX_InstallPackage_PackageNotFound or MitevexStatusCode.NotFound // the repository's "not found"
                             && installRequest.InstallMode == InstallMode.Uninstall
                             && installRequest.ProductId != 0) // Can be zero when uninstalling
                         {
@@ -1042,7 +1043,8 @@ namespace CYRETIX.Service.Http
                                     installRequest.PackageId.Value,
                                     null,
                                     null,
-                                    async progress => await channel.Writer.WriteAsync(progress, _cts.Token));
+                                    async progress => await channel.Writer.WriteAsync(progress, _cts.Token),
+                                    allowAutomaticInstalls: false); // installed below, not a second time after a Start-flagged download
 
                                 // If the parent CYRETIX is still busy post install, do not exit, retry the request
                                 if (status == MitevexStatusCode.CYRETIX_Busy_ActiveInstallOperation)
@@ -1079,10 +1081,10 @@ namespace CYRETIX.Service.Http
                         if (adminStatus.IsSuccessStatusCode()
                             && adminStatus != MitevexStatusCode.OK_NoAction)
                         {
+                            var executable = _provider.GetRequiredService<ExecutableService>();
                             _ = Task.Run(async () =>
                             {
                                 // Trigger product installation history upload immediately
-                                var executable = _provider.GetRequiredService<ExecutableService>();
                                 await executable.UploadInstallationHistory.ExecuteNowAsync(_cts.Token);
                                 await executable.UploadMachineSyncTimes.ExecuteNowAsync(_cts.Token);
                             });

@@ -7,6 +7,7 @@ using MITEVEX.Common.Installation.Models;
 using MITEVEX.Common.Models;
 using CYRETIX.Interop.Interfaces;
 using CYRETIX.Service.Data;
+using CYRETIX.Service.Data.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 
@@ -88,7 +89,7 @@ public sealed class PackageDownloadManager
         if (ProgressCallbacks.Count <= 0)
             return;
 
-        foreach (var callback in ProgressCallbacks)
+        foreach (var callback in ProgressCallbacks.ToArray()) // a copy: callers add theirs while it runs
         {
             _ = callback(progress);
         }
@@ -217,10 +218,13 @@ public sealed class PackageDownloadManager
                     Log.Verbose("The package will be installed now.");
 
                     installRequest.CyretixMachineId = CallerMachineId!.Value;
+                    var startTime = DateTime.UtcNow;
                     var installStatus = await _cyretixManager.InstallUpdateAsync(
                         callingProductId: 1,
                         installRequest,
                         HandleProgressNotificationAsync);
+                    if (installStatus.IsSuccessStatusCode()) // as InstallUpdate does: else InstallAutomaticUpdates installs it again
+                        provider.GetRequiredService<ICyretixRepository>().RecordNewInstallation(PackageId, startTime);
 
                     return installStatus;
                 }

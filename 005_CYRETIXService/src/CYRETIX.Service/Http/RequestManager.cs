@@ -304,6 +304,7 @@ public class RequestManager
                 Log.Error("An error occurred while attempting to get a connection code from MITEVEX. Status: {Status}", status);
                 return (null, status);
             }
+            repo.ConnectionCode = connectionCode;
 
             Log.Verbose("Successfully retrieved a connection code.");
             return (connectionCode, MitevexStatusCode.Success);
@@ -364,6 +365,9 @@ public class RequestManager
             repo.CyretixParentUrl = cyretixParentUrl;
             repo.CyretixParentToken = this._requests.TokenFor(cyretixParentUrl);
 
+            // Save the CyretixParentUri in memory so we don't need to look it up every time
+            this._endpoints.SetCyretixParentUri(cyretixParentUri);
+
             // Send the local machine info to the server since it will need to be on the server
             // at this point. If it fails simply log a warning, the changes will be
             // synced the next time SyncData is called so there isn't a need to fail/rollback.
@@ -388,9 +392,6 @@ public class RequestManager
                 }
             }
 
-            // Save the CyretixParentUri in memory so we don't need to look it up every time
-            this._endpoints.SetCyretixParentUri(cyretixParentUri);
-            
             Log.Verbose("Successfully connected to a parent.");
             return MitevexStatusCode.Success;
         }
@@ -1038,7 +1039,7 @@ public class RequestManager
                 IgnoreInaccessible = true,
                 RecurseSubdirectories = false
             });
-            foreach (var logFile in logFiles)
+            foreach (var logFile in logFiles.Where(log => !log.Name.Contains(DateTime.Now.ToString("yyyyMMdd")))) // today's file is still written (on Linux it can be moved while open)
             {
                 var newFilePath = Path.Combine(uploadDir.FullName, logFile.Name);
                 try

@@ -15,7 +15,8 @@ public static class ComponentLauncher
     /// </returns>
     public static MitevexStatusCode Start(string componentPath, string? arguments = null)
     {
-        Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(componentPath));
+        // A process is named by its file without ".exe" (CYRETIX.Service keeps its ".Service" where there is no ".exe")
+        Process[] running = Process.GetProcessesByName(OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(componentPath) : Path.GetFileName(componentPath));
         foreach (Process process in running)
             process.Dispose();
         if (running.Length > 0)

@@ -110,7 +110,7 @@ public sealed class PackageInstallManager
                     {
                         if (ProgressCallbacks.Count > 0)
                         {
-                            foreach (var callback in ProgressCallbacks)
+                            foreach (var callback in ProgressCallbacks.ToArray()) // a copy: callers add theirs while it runs
                             {
                                 callback(progress);
                             }
@@ -138,7 +138,7 @@ public sealed class PackageInstallManager
                         await Task.CompletedTask;
                         if (ProgressCallbacks.Count > 0)
                         {
-                            foreach (var callback in ProgressCallbacks)
+                            foreach (var callback in ProgressCallbacks.ToArray()) // a copy: callers add theirs while it runs
                             {
                                 callback(progress);
                             }
@@ -166,7 +166,7 @@ public sealed class PackageInstallManager
                     await Task.CompletedTask;
                     if (ProgressCallbacks.Count > 0)
                     {
-                        foreach (var callback in ProgressCallbacks)
+                        foreach (var callback in ProgressCallbacks.ToArray()) // a copy: callers add theirs while it runs
                         {
                             callback(progress);
                         }
