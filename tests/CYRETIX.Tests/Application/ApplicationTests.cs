@@ -93,13 +93,14 @@ public class ApplicationTests(ApplicationFixture fixture) : IClassFixture<Applic
     [Fact]
     public async Task Reported_version_is_uploaded_to_MITEVEX()
     {
-        var st = await ApplicationFixture.App(DemoTool).ReportInstalledVersionAsync(new Version(1, 0, 0, 0));
-        Assert.True(st == MitevexStatusCode.OK, fixture.Service.Output);
+        // A version no package has, so that no install by the service has recorded it already
+        var status = await ApplicationFixture.App(DemoTool).ReportInstalledVersionAsync(new Version(1, 0, 0, 1));
+        Assert.True(status == MitevexStatusCode.OK, $"{status}\n{fixture.Service.Output}");
 
         // The service uploads its installation history at once (after the request has ended)
         for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(500))
             if ((await fixture.ReceivedAsync()).GetProperty("installationHistory").EnumerateArray()
-                .Any(h => h.GetProperty("product").GetProperty("productId").GetInt32() == DemoTool && h.GetProperty("version").GetString() == "1.0.0.0"))
+                .Any(h => h.GetProperty("product").GetProperty("productId").GetInt32() == DemoTool && h.GetProperty("version").GetString() == "1.0.0.1"))
                 return;
         Assert.Fail("MITEVEX did not receive the reported version.\n" + fixture.Service.Output);
     }

@@ -11,7 +11,7 @@ using Xunit;
 namespace CYRETIX.Tests.Install;
 
 /// <summary>
-///     The MITEVEX stand-in (built once into a temporary folder, started on a copy of its data) and a CYRETIX service
+///     The MITEVEX stand-in (started on a copy of its data plus a broken package) and a CYRETIX service
 ///     registered with it (code 123456), installing into their own OBSAFEN_INSTALL_ROOT.
 /// </summary>
 public sealed class InstallEnvironment : IAsyncLifetime
@@ -28,7 +28,8 @@ public sealed class InstallEnvironment : IAsyncLifetime
     public ServiceProcess Service { get; private set; } = null!;
     public ushort MitevexPort { get; init; } = 62102;
     public ushort ServicePort { get; init; } = 62130;
-    public Dictionary<string, string> Environment { get; init; } = [];
+    /// <summary>The service's variables; by default no scheduled job runs after the start (a job's download races an install).</summary>
+    public Dictionary<string, string> Environment { get; init; } = new() { ["Intervals__ExecutionThreshold"] = "01:00:00" };
 
     /// <summary>Writes the stand-in's data: the shipped data, <paramref name="versions" /> only, and a broken package.</summary>
     public void WriteData(params string[] versions)
