@@ -8,6 +8,9 @@ using Microsoft.IdentityModel.Tokens;
 using Mitevex;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+// No appsettings.json: the test project builds this one too, and its file would take the service's place in the test output
+if (builder.Configuration["urls"] is null)
+    builder.WebHost.UseUrls("http://127.0.0.1:62100");
 var store = new MitevexStore(builder.Configuration);
 builder.Services.AddSingleton(store);
 // The DTOs' non-nullable members are not all sent (e.g. a machine without hardware information)
