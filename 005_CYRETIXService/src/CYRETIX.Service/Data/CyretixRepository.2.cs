@@ -76,6 +76,7 @@ public partial class CyretixRepository : ICyretixRepository
             Log.Verbose(
                 "CyretixRepository.UpsertInstallPackageInformation was called. InstallPackageInformation: {@InstallPackageInformation}",
                 installPackageInformationDto);
+            using var upsertLockScope = _upsertLock.EnterScope(); // concurrent downloads store the same package
 
             // This should never happen, but just in case...
             if (installPackageInformationDto.Crc32Hash == null)

@@ -19,6 +19,7 @@ namespace CYRETIX.Service.Data
     {
         private readonly IServiceProvider _provider;
         private readonly object _cacheLock = new();
+        private readonly Lock _upsertLock = new(); // a look-up and the insert it decides on, as one step for concurrent callers
         private volatile bool _isCacheLoaded;
         private DynamicConfig _config = new();
         private MachineInformation? _localMachineInfoDbo;
@@ -118,6 +119,7 @@ namespace CYRETIX.Service.Data
             try
             {
                 Log.Verbose("CyretixRepository.RecordNewInstallation was called. PackageId: {PackageId}, InstallDateTimeUtc: {InstallDateTimeUtc}", packageId, installDateTimeUtc);
+                using var upsertLockScope = _upsertLock.EnterScope(); // callers joining one install record it once
 
                 if (LocalMachineInfoDbo is null)
                 {
@@ -251,20 +253,22 @@ namespace CYRETIX.Service.Data
             => config.MachineId is null ? null : db.Machines.FirstOrDefault(m => m.MachineId == config.MachineId);
 
         /// <summary>
-        /// Refreshes the cached configuration. A null argument is read again from the database.
+        /// Refreshes the cached configuration, read again from the database under the cache lock: the objects a caller
+        /// saved miss what another thread saved meanwhile, and a read made before another thread's write must not replace
+        /// the newer cache that thread set.
         /// </summary>
         /// <returns>The record of this machine, or null when there is none.</returns>
         private MachineInformationDto? ReloadCachedDatabaseProperties(DynamicConfig? config, MachineInformation? localMachineInfo, IEnumerable<RegisteredEntity>? registeredEntities)
         {
-            using var scope = _provider.CreateScope();
-            using var db = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
-
-            config ??= db.DynamicConfigs.AsNoTracking().FirstOrDefault(c => c.Id == 0) ?? new DynamicConfig();
-            localMachineInfo ??= GetLocalMachineInfo(db, config);
-            var hasRegisteredEntities = registeredEntities?.Any() ?? db.RegisteredEntities.Any();
-
             lock (_cacheLock)
             {
+                using var scope = _provider.CreateScope();
+                using var db = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
+
+                config = db.DynamicConfigs.AsNoTracking().FirstOrDefault(c => c.Id == 0) ?? new DynamicConfig();
+                localMachineInfo = GetLocalMachineInfo(db, config);
+                var hasRegisteredEntities = db.RegisteredEntities.Any();
+
                 _config = config;
                 _localMachineInfoDbo = localMachineInfo;
                 _hasRegisteredEntities = hasRegisteredEntities;

@@ -151,6 +151,7 @@ public partial class CyretixRepository : ICyretixRepository
         try
         {
             Log.Verbose("CyretixRepository.UpsertProductVersion was called. ProductVersion: {@ProductVersion}", productVersionDto);
+            using var upsertLockScope = _upsertLock.EnterScope(); // concurrent callers store the same release
 
             using var scope     = _provider.CreateScope();
             using var dbContext = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();

@@ -146,6 +146,7 @@ namespace CYRETIX.Service.Data {
         public MitevexStatusCode UpsertProduct(ProductDto productDto) {
             try {
                 Log.Verbose("CyretixRepository.UpsertProduct was called. Product: {@Product}", productDto);
+                using var upsertLockScope = _upsertLock.EnterScope(); // concurrent downloads upsert the same family and product
                 // Get the product family the product belongs to
                 var familyInsertSt = UpsertProductFamily(productDto.ProductFamily);
                 if(familyInsertSt.IsErrorCode()) {
