@@ -265,6 +265,16 @@ public sealed class CyretixRepositoryTests : IDisposable
     }
 
     [Fact]
+    public void LicenseValidationMaps_SetByConcurrentCallers_AreAllStored()
+    {
+        var repo = CreateRepository();
+        var statuses = new MitevexStatusCode[40];
+        Parallel.For(0, statuses.Length, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i => // each product's map by 8 callers at once
+            statuses[i] = repo.SetLicenseValidationMaps([new LicenseValidationMapDto { ProductId = 4 + i / 8, LicenseProductId = 3, LicenseFeatureId = null }]));
+        Assert.All(statuses, status => Assert.Equal(MitevexStatusCode.Ok, status));
+    }
+
+    [Fact]
     public void EnsureLatestKey_RekeysADatabaseMadeWithKeyVersion1()
     {
         _ = DatabaseKeys.Value;

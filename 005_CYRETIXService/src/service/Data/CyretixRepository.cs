@@ -117,6 +117,7 @@ namespace CYRETIX.Service.Data
             try
             {
                 Log.Verbose("CyretixRepository.SetLicenseValidationMaps was called. LicenseValidationMaps: {@LicenseValidationMaps}", licenseValidationMapDtos);
+                using var upsertLockScope = _upsertLock.EnterScope(); // concurrent product version requests store the same maps
 
                 using var scope = _provider.CreateScope();
                 using var dbContext = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
