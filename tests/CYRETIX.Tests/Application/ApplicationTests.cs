@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using CYRETIX.Common;
 using CYRETIX.Common.Communication;
@@ -37,9 +36,7 @@ public sealed class ApplicationFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Mitevex = ServiceProcess.Start(["dotnet", NetworkFixture.MitevexDll, "--urls", $"http://127.0.0.1:{MitevexPort}", $"--Mitevex:StateDir={_mitevexState}"],
-            port: MitevexPort);
-        await Mitevex.WaitUntilAnsweringAsync($"http://127.0.0.1:{MitevexPort}/mitevex/v1/IsAlive");
+        Mitevex = await NetworkFixture.StartMitevexAsync(MitevexPort, _mitevexState);
         Service = ServiceProcess.Start([Path.ChangeExtension(ServiceProcess.ServiceDll, null)], port: ServicePort, environment: Environment());
         await Service.WaitUntilAnsweringAsync(Service.BaseUrl + "IsAlive");
         Assert.Equal(MitevexStatusCode.OK, await Service.CreateClient(1).RegisterWithMitevexAsync(NetworkFixture.RegistrationCode));
@@ -53,19 +50,13 @@ public sealed class ApplicationFixture : IAsyncLifetime
     }
 
     /// <summary>What the stand-in received and keeps.</summary>
-    public async Task<JsonElement> ReceivedAsync()
-    {
-        using var http = new HttpClient();
-        return await http.GetFromJsonAsync<JsonElement>($"http://127.0.0.1:{MitevexPort}/mitevex/v1/Received");
-    }
+    public Task<JsonElement> ReceivedAsync() => NetworkFixture.ReceivedAsync(MitevexPort);
 
     public async Task DisposeAsync()
     {
-        if (Mitevex != null && !Mitevex.Process.HasExited)
-            Mitevex.Process.Kill(entireProcessTree: true); // the stand-in does not read its console
-        foreach (var process in new[] { Service, Mitevex })
-            if (process != null)
-                await process.DisposeAsync();
+        if (Service != null)
+            await Service.DisposeAsync();
+        await NetworkFixture.StopMitevexAsync(Mitevex);
         foreach (var folder in new[] { _mitevexState, InstallRoot })
             try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
     }

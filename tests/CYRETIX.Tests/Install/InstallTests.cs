@@ -56,19 +56,8 @@ public sealed class InstallEnvironment : IAsyncLifetime
     /// <summary>(Re)starts the stand-in on the data folder; its state folder (registrations) stays.</summary>
     public async Task StartMitevexAsync()
     {
-        await StopMitevexAsync();
-        Mitevex = ServiceProcess.Start(["dotnet", NetworkFixture.MitevexDll, "--urls", $"http://127.0.0.1:{MitevexPort}",
-            $"--Mitevex:DataDir={DataDir}", $"--Mitevex:StateDir={Path.Combine(Root, "mitevex-state")}"], Root);
-        await Mitevex.WaitUntilAnsweringAsync($"http://127.0.0.1:{MitevexPort}/mitevex/v1/IsAlive");
-    }
-
-    private async Task StopMitevexAsync()
-    {
-        if (Mitevex is null)
-            return;
-        if (!Mitevex.Process.HasExited)
-            Mitevex.Process.Kill(entireProcessTree: true); // the stand-in does not read its console
-        await Mitevex.DisposeAsync();
+        await NetworkFixture.StopMitevexAsync(Mitevex);
+        Mitevex = await NetworkFixture.StartMitevexAsync(MitevexPort, Path.Combine(Root, "mitevex-state"), DataDir);
     }
 
     public async Task InitializeAsync()
@@ -93,7 +82,7 @@ public sealed class InstallEnvironment : IAsyncLifetime
     {
         if (Service is not null)
             await Service.DisposeAsync();
-        await StopMitevexAsync();
+        await NetworkFixture.StopMitevexAsync(Mitevex);
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
@@ -175,11 +164,7 @@ public class InstallTests(InstallEnvironment env) : IClassFixture<InstallEnviron
         => (await env.Service.CreateClient(1).GetProductVersionsAsync()).AvailableProductVersions!
             .First(v => v.Product.ProductId == productId).Product.LocalInstalledVersion;
 
-    private async Task<string> History()
-    {
-        using var http = new HttpClient();
-        return await http.GetStringAsync($"http://127.0.0.1:{env.MitevexPort}/mitevex/v1/Received");
-    }
+    private async Task<string> History() => (await NetworkFixture.ReceivedAsync(env.MitevexPort)).ToString();
 
     [Fact]
     public async Task Interactive_install_without_a_UI_gives_UiNotFound()

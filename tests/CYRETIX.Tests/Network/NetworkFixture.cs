@@ -53,11 +53,35 @@ public sealed class NetworkFixture : IAsyncLifetime
         ["Intervals__Client__UploadLogs"] = child ? "1.00:00:00" : "00:00:03", ["Intervals__Client__UploadProductAppData"] = "00:00:03",
     };
 
+    /// <summary>Starts the stand-in on <paramref name="port" /> (on the shipped data unless <paramref name="dataDir" /> is given) and waits until it answers.</summary>
+    public static async Task<ServiceProcess> StartMitevexAsync(ushort port, string stateDir, string? dataDir = null)
+    {
+        string[] command = ["dotnet", MitevexDll, "--urls", $"http://127.0.0.1:{port}", $"--Mitevex:StateDir={stateDir}"];
+        var mitevex = ServiceProcess.Start(dataDir is null ? command : [.. command, $"--Mitevex:DataDir={dataDir}"], port: port);
+        await mitevex.WaitUntilAnsweringAsync($"http://127.0.0.1:{port}/mitevex/v1/IsAlive");
+        return mitevex;
+    }
+
+    /// <summary>Stops the stand-in: it does not read its console, so it is killed.</summary>
+    public static async Task StopMitevexAsync(ServiceProcess? mitevex)
+    {
+        if (mitevex is null)
+            return;
+        if (!mitevex.Process.HasExited)
+            mitevex.Process.Kill(entireProcessTree: true);
+        await mitevex.DisposeAsync();
+    }
+
+    /// <summary>What the stand-in on <paramref name="port" /> received and keeps (its state.json).</summary>
+    public static async Task<JsonElement> ReceivedAsync(ushort port)
+    {
+        using var http = new HttpClient();
+        return await http.GetFromJsonAsync<JsonElement>($"http://127.0.0.1:{port}/mitevex/v1/Received");
+    }
+
     public async Task InitializeAsync()
     {
-        Mitevex = ServiceProcess.Start(["dotnet", MitevexDll, "--urls", $"http://127.0.0.1:{MitevexPort}", $"--Mitevex:StateDir={MitevexState}"],
-            port: MitevexPort);
-        await Mitevex.WaitUntilAnsweringAsync(MitevexUrl + "IsAlive");
+        Mitevex = await StartMitevexAsync(MitevexPort, MitevexState);
         Parent = ServiceProcess.Start(["unshare", "-u", "sh", "-c", "hostname localhost && exec dotnet \"$0\"", ServiceProcess.ServiceDll],
             port: ParentPort, environment: Environment(child: false));
         await Parent.WaitUntilAnsweringAsync(Parent.BaseUrl + "IsAlive");
@@ -73,11 +97,7 @@ public sealed class NetworkFixture : IAsyncLifetime
     public CyretixRequestService Ui(ServiceProcess service) => service.CreateClient(1);
 
     /// <summary>What the stand-in received and keeps (its state.json).</summary>
-    public async Task<JsonElement> ReceivedAsync()
-    {
-        using var http = new HttpClient();
-        return await http.GetFromJsonAsync<JsonElement>(MitevexUrl + "Received");
-    }
+    public Task<JsonElement> ReceivedAsync() => ReceivedAsync(MitevexPort);
 
     /// <summary>Polls until the condition holds (scheduled jobs run every few seconds).</summary>
     public static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int seconds = 30)
@@ -90,11 +110,10 @@ public sealed class NetworkFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        if (Mitevex != null && !Mitevex.Process.HasExited)
-            Mitevex.Process.Kill(entireProcessTree: true); // the stand-in does not read its console
-        foreach (var process in new[] { Child, Parent, Mitevex })
+        foreach (var process in new[] { Child, Parent })
             if (process != null)
                 await process.DisposeAsync();
+        await StopMitevexAsync(Mitevex);
         try { Directory.Delete(MitevexState, recursive: true); } catch (IOException) { }
     }
 }
