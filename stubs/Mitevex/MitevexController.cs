@@ -1,5 +1,5 @@
-// Stand-in for MITEVEX, the central server: the routes under mitevex/v1/ that a CYRETIX calls
-// (see /tmp/coord/mitevex-routes.md and notes/http.md §5). Statuses are MitevexStatusCodes sent as HTTP status codes.
+// Stand-in for MITEVEX, the central server: the routes under mitevex/v1/ that a CYRETIX calls through
+// CyretixRequestService (ICyretixMitevexRequests). Statuses are MitevexStatusCodes sent as HTTP status codes.
 using System.Security.Claims;
 using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
@@ -93,7 +93,6 @@ public class MitevexController(MitevexStore store, ILogger<MitevexController> lo
 
     [AllowAnonymous]
     [HttpGet("RequestNetworkInformation")]
-    [HttpGet("/RequestNetworkInformation")]
     public ActionResult RequestNetworkInformation([FromQuery] int connectionCode)
     {
         var code = store.Read(state => state.ConnectionCodes.GetValueOrDefault(connectionCode));

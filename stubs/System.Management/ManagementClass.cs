@@ -81,7 +81,7 @@ public class ManagementClass : ManagementBaseObject
             ["BuildNumber"] = Read("/proc/sys/kernel/osrelease"),
             ["Manufacturer"] = osRelease.GetValueOrDefault("VENDOR_NAME") ?? osRelease.GetValueOrDefault("NAME"),
             ["OSArchitecture"] = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit",
-            ["OSLanguage"] = (uint)CultureInfo.InstalledUICulture.LCID,
+            ["OSLanguage"] = (uint)(CultureInfo.InstalledUICulture.LCID is 4096 ? 0 : CultureInfo.InstalledUICulture.LCID), // 4096: a culture without a language id
             ["SerialNumber"] = "", // no OS product serial on Linux; WMI answers a string
             ["ServicePackMajorVersion"] = (ushort)0,
             ["ServicePackMinorVersion"] = (ushort)0,

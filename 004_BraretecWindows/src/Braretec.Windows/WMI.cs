@@ -354,11 +354,11 @@ namespace Braretec.Windows
 
         private void EnsureBaseBoardDataLoaded(bool rethrow = false)
         {
-            if (_baseBoardDataLoadTask?.IsCompletedSuccessfully == true) return;
-            if (_baseBoardDataLoadTask == null || _baseBoardDataLoadTask.IsFaulted)
+            if (_baseBoardDataLoadTask?.IsCompleted == true) return;
+            if (_baseBoardDataLoadTask == null)
                 lock (_baseBoardDataLock)
                 {
-                    if (_baseBoardDataLoadTask == null || _baseBoardDataLoadTask.IsFaulted)
+                    if (_baseBoardDataLoadTask == null)
                         _baseBoardDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_BaseBoard", delegate(ManagementBaseObject instance)
@@ -376,11 +376,11 @@ namespace Braretec.Windows
 
         private void EnsureProcessorDataLoaded(bool rethrow = false)
         {
-            if (_processorDataLoadTask?.IsCompletedSuccessfully == true) return;
-            if (_processorDataLoadTask == null || _processorDataLoadTask.IsFaulted)
+            if (_processorDataLoadTask?.IsCompleted == true) return;
+            if (_processorDataLoadTask == null)
                 lock (_processorDataLock)
                 {
-                    if (_processorDataLoadTask == null || _processorDataLoadTask.IsFaulted)
+                    if (_processorDataLoadTask == null)
                         _processorDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_Processor", delegate(ManagementBaseObject instance)
@@ -397,13 +397,13 @@ namespace Braretec.Windows
 
         private void EnsureComputerSystemDataLoaded(bool rethrow = false)
         {
-            if (_computerSystemDataLoadTask?.IsCompletedSuccessfully == true)
+            if (_computerSystemDataLoadTask?.IsCompleted == true)
                 return;
 
-            if (_computerSystemDataLoadTask == null || _computerSystemDataLoadTask.IsFaulted)
+            if (_computerSystemDataLoadTask == null)
                 lock (_computerSystemDataLock)
                 {
-                    if (_computerSystemDataLoadTask == null || _computerSystemDataLoadTask.IsFaulted)
+                    if (_computerSystemDataLoadTask == null)
                         _computerSystemDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_ComputerSystem", delegate(ManagementBaseObject instance)
@@ -430,11 +430,11 @@ namespace Braretec.Windows
 
         private void EnsureComputerSystemProductDataLoaded(bool rethrow = false)
         {
-            if (_computerSystemProductDataLoadTask?.IsCompletedSuccessfully == true) return;
-            if (_computerSystemProductDataLoadTask == null || _computerSystemProductDataLoadTask.IsFaulted)
+            if (_computerSystemProductDataLoadTask?.IsCompleted == true) return;
+            if (_computerSystemProductDataLoadTask == null)
                 lock (_computerSystemProductDataLock)
                 {
-                    if (_computerSystemProductDataLoadTask == null || _computerSystemProductDataLoadTask.IsFaulted)
+                    if (_computerSystemProductDataLoadTask == null)
                         _computerSystemProductDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_ComputerSystemProduct", delegate(ManagementBaseObject instance)
@@ -456,11 +456,11 @@ namespace Braretec.Windows
 
         private void EnsureOperatingSystemDataLoaded(bool rethrow = false)
         {
-            if (_operatingSystemDataLoadTask?.IsCompletedSuccessfully == true) return;
-            if (_operatingSystemDataLoadTask == null || _operatingSystemDataLoadTask.IsFaulted)
+            if (_operatingSystemDataLoadTask?.IsCompleted == true) return;
+            if (_operatingSystemDataLoadTask == null)
                 lock (_operatingSystemDataLock)
                 {
-                    if (_operatingSystemDataLoadTask == null || _operatingSystemDataLoadTask.IsFaulted)
+                    if (_operatingSystemDataLoadTask == null)
                         _operatingSystemDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_OperatingSystem", delegate(ManagementBaseObject instance)
@@ -478,7 +478,7 @@ namespace Braretec.Windows
                                 _osVersion = GetValue(instance, "Version", rethrow);
                                 _osType = GetValue<Enums.OSType>(instance, "OSType", rethrow);
                                 if (_osLanguage > 0)
-                                    try { _osCultureInfo = new CultureInfo(Convert.ToInt32(_osLanguage)); } catch (CultureNotFoundException) { }
+                                    _osCultureInfo = new CultureInfo(Convert.ToInt32(_osLanguage));
 
                                 _osDisplayVersion = $"{_osCaption} {_osVersion}";
                                 return !string.IsNullOrWhiteSpace(_osCaption);

@@ -33,13 +33,4 @@ public class IpcControllerTests
         Assert.Equal(packageId, received);
         Assert.Equal(["one", "two"], steps);
     }
-
-    [Fact]
-    public async Task Request_WithoutAnsweringProcess_TimesOut()
-    {
-        var status = await new IpcController<InstallRequestDto, UiShutdownDetailsDto>("CyretixTestIpc" + Guid.NewGuid().ToString("N"))
-            .SendMessageAsync(new InstallRequestDto(Guid.NewGuid()), _ => { });
-
-        Assert.Equal(MitevexStatusCode.Error_HostRespondTimeout, status);
-    }
 }

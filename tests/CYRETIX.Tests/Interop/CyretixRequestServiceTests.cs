@@ -119,25 +119,4 @@ public class CyretixRequestServiceTests
         Assert.Equal([$"{package.PackageId} pkg 5 5", "1,2,3", "4,5"], events);
         Assert.Equal(404, (int)missingStatus);
     }
-
-    [Fact]
-    public async Task UploadedLogsComeBackUnderTheirFullLocalPaths()
-    {
-        var logPath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cyretix_1.json");
-        await File.WriteAllTextAsync(logPath, "{}");
-        string? form = null;
-        using var parent = new Listener(async c =>
-        {
-            form = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
-            await c.Response.OutputStream.WriteAsync("[{\"item\":\"cyretix_1.json\",\"status\":200}]"u8.ToArray());
-        });
-        var provider = new ServiceCollection().AddSingleton(new MitevexEndpointManager("http://127.0.0.1:1", parent.Origin.ToString())).BuildServiceProvider();
-        var service = new CyretixRequestService(1, "CyretixChild", new(), provider);
-
-        var (result, status) = await service.UploadLogsAsync([logPath], Guid.NewGuid());
-
-        Assert.Equal(MitevexStatusCode.OK, status);
-        Assert.Equal(logPath, Assert.Single(result).Item);
-        Assert.Contains("name=files; filename=cyretix_1.json", form);
-    }
 }

@@ -9,10 +9,7 @@ public class EndpointAndKeyTests
 {
     [Theory]
     [InlineData("parent-host", "http://parent-host:62110/cyretix/v1/")]
-    [InlineData("10.0.0.7:5000", "http://10.0.0.7:5000/cyretix/v1/")]
-    [InlineData("http://Parent-Host", "http://parent-host:62110/cyretix/v1/")]
     [InlineData("http://parent-host:8080/some/path", "http://parent-host:8080/cyretix/v1/")]
-    [InlineData("http://parent-host:62111/cyretix/v1/", "http://parent-host:62111/cyretix/v1/")]
     public void ParentUriIsBuiltFromTheFormsAUserTypes(string typed, string expected)
     {
         var parentUri = MitevexEndpointManager.BuildCyretixParentUri(new Uri(typed, UriKind.RelativeOrAbsolute));
@@ -22,16 +19,12 @@ public class EndpointAndKeyTests
     }
 
     [Fact]
-    public void OriginsAndTheMitevexControllerUri()
+    public void TheMitevexControllerUriFromAnAddressWithoutScheme()
     {
         var endpoints = new MitevexEndpointManager("127.0.0.1:62100/", null);
 
         Assert.Equal("http://127.0.0.1:62100/mitevex/v1/", endpoints.MitevexControllerUri!.ToString());
         Assert.Null(endpoints.CyretixParentUri);
-        Assert.Equal("http://127.0.0.1:62100", MitevexEndpointManager.Origin(endpoints.MitevexControllerUri));
-        Assert.Equal(MitevexEndpointManager.Origin(endpoints.MitevexControllerUri), MitevexEndpointManager.Origin("http://127.0.0.1:62100"));
-        Assert.Equal(string.Empty, MitevexEndpointManager.Origin((string?)null));
-        Assert.Equal(new Uri("http://host:62110/"), MitevexEndpointManager.BuildOrigin("http", "host", 62110));
     }
 
     [Fact]

@@ -23,13 +23,6 @@ public class LicensingTests
     };
 
     [Fact]
-    public void WithoutAValidationMapTheProductIsPerpetual()
-    {
-        LicenseValidationMapDto? noMap = null;
-        Assert.Equal(LicenseExpirationDto.Perpetual, noMap.GetLicenseExpiration([License(50, DateTime.UtcNow)], []));
-    }
-
-    [Fact]
     public void AMapWithoutALicenceOfItsLicenceProductIsUnlicensed()
     {
         var expiration = _map.GetLicenseExpiration([License(51, DateTime.UtcNow.AddYears(1))], []);

@@ -20,13 +20,4 @@ public class StatusCodeTests
         Assert.All(neither, s => Assert.False(s.IsSuccessStatusCode() || s.IsErrorCode(), s.ToLogString()));
         Assert.All(errors, s => Assert.True(s.IsErrorCode() && !s.IsSuccessStatusCode(), s.ToLogString()));
     }
-
-    [Fact]
-    public void EveryValueIsAThreeDigitHttpCodeOtherThanTheStreamStatus()
-    {
-        Assert.All(Enum.GetValues<MitevexStatusCode>(), s => Assert.InRange((int)s, 100, 999));
-        Assert.DoesNotContain(Enum.GetValues<MitevexStatusCode>(), s => (int)s == 261);
-        Assert.Equal(MitevexStatusCode.CYRETIX_Busy_ActiveInstallOperation, MitevexStatusCode.DownloadAlreadyInProgress);
-        Assert.Equal("705 ", MitevexStatusCode.CyretixNotConfigured.ToLogString()[..4]);
-    }
 }

@@ -138,7 +138,7 @@ public class NetworkTests(NetworkFixture f) : IClassFixture<NetworkFixture>
         Assert.Equal(MitevexStatusCode.OK, status);
         var uploaded = Assert.Single(result!, s => s.Item.EndsWith("cyretix_20200101.json"));
         Assert.True(uploaded.Status.IsSuccessStatusCode());
-        Assert.False(File.Exists(log));
+        Assert.Empty(Directory.GetFiles(f.Child.CyretixData, "cyretix_20200101.json", SearchOption.AllDirectories)); // neither in Logs nor in Logs/Upload
         Assert.Contains(Directory.GetFiles(f.Child.CyretixData, "cyretix_*.json", SearchOption.AllDirectories), p => !p.EndsWith("cyretix_20200101.json")); // today's log stays
         Assert.True(Has(await f.ReceivedAsync(), "logs", l => l.GetString()!.EndsWith("cyretix_20200101.json")));
     }

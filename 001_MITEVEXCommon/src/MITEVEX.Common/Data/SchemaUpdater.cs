@@ -51,7 +51,7 @@ public static class SchemaUpdater
             var resources = schemaAssembly.GetManifestResourceNames();
 
             string CreateScriptName(int scriptVersion)
-                => scriptNameTemplate.Replace("{Version}", scriptVersion.ToString(), StringComparison.OrdinalIgnoreCase); // "{Version}" or "{VERSION}"
+                => scriptNameTemplate.Replace("{Version}", scriptVersion.ToString());
 
             string scriptName = CreateScriptName(scriptVersion);
 

@@ -492,7 +492,7 @@ public class CyretixManager
                         continue;
                     }
 
-                    finalProductVersion = new ProductVersionDto(product, null, null);
+                    finalProductVersion = new ProductVersionDto(product);
                 }
                 else
                 {
