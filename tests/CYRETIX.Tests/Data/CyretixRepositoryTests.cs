@@ -82,7 +82,7 @@ public sealed class CyretixRepositoryTests : IDisposable
     }
 
     [Fact]
-    public void Schema_FromEmptyDatabase_CreatesEveryMappedTableAndColumnOnce()
+    public void Schema_FromEmptyDatabase_CreatesEveryMappedTableAndColumnOnceWithTheModelsNullability()
     {
         var services = CreateServices();
         Assert.Equal(0, UpdateSchema(services));
@@ -90,14 +90,14 @@ public sealed class CyretixRepositoryTests : IDisposable
 
         using var scope = services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<CyretixDbContext>();
-        foreach (var entityType in db.Model.GetEntityTypes())
+        // Every mapped column exists, and one the model requires is NOT NULL, so a record without it is refused and its table stays readable
+        var missing = db.Model.GetEntityTypes().SelectMany(entityType =>
         {
             var table = entityType.GetTableName()!;
-            var columns = db.Database.SqlQueryRaw<string>($"SELECT name AS Value FROM pragma_table_info('{table}')").ToList();
-            Assert.True(columns.Count > 0, $"Table {table} is missing.");
-            foreach (var property in entityType.GetProperties())
-                Assert.Contains(property.GetColumnName(), columns);
-        }
+            var columns = db.Database.SqlQueryRaw<string>($"SELECT name || ' ' || \"notnull\" AS Value FROM pragma_table_info('{table}')").ToList();
+            return entityType.GetProperties().Select(p => $"{p.GetColumnName()} {(p.IsNullable ? 0 : 1)}").Except(columns).Select(c => $"{table}.{c}");
+        }).ToList();
+        Assert.True(missing.Count == 0, string.Join(", ", missing));
     }
 
     [Fact]

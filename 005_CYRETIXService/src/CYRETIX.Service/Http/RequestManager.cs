@@ -614,8 +614,7 @@ public class RequestManager
             if (PackageDownloadManager.IsDownloading(packageId, out var download))
             {
                 download!.ProgressCallbacks.Add(progressCallback);
-                await download.DownloadTask; // Returns the MitevexStatusCode
-                return MitevexStatusCode.Success;
+                return await download.DownloadTask; // Returns the MitevexStatusCode
             }
 
             // Determine CyretixController/MitevexController

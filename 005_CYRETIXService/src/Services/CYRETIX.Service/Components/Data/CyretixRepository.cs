@@ -274,9 +274,7 @@ namespace CYRETIX.Service.Data {
                 var versionDbo = db.ProductVersions.TryGetEntity(dbo => dbo.Id == productId, out bool found) ?? new();
                 versionDbo.Id = productId;
                 versionDbo.InstalledVersion = version;
-                if(version is not null) {
-                    versionDbo.HistoryVersion = version;
-                }
+                versionDbo.HistoryVersion = version;
                 // If the product version was not found, add it to the database
                 if(!found) {
                     db.ProductVersions.Add(versionDbo);
