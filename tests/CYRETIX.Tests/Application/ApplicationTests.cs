@@ -149,13 +149,31 @@ public class ApplicationTests(ApplicationFixture fixture) : IClassFixture<Applic
     }
 
     [Fact]
-    public async Task Start_finds_the_running_service_and_no_installed_UI()
+    public async Task Start_finds_the_running_service_and_starts_the_UI_from_the_install_folder()
     {
         Assert.False(fixture.Service.Process.HasExited); // else StartCyretixAsync would start a service on this machine's data
         var app = ApplicationFixture.App(DemoApp);
-        Assert.Equal(MitevexStatusCode.OK_NoAction, await new CyretixWindowsCommunication().StartServiceAsync());
-        Assert.Equal(MitevexStatusCode.OK, await app.StartCyretixAsync());
-        Assert.Equal(MitevexStatusCode.FileNotFound, await app.StartCyretixUiAsync(showUI: true));
+        // An application runs from its own folder; CYRETIX_INSTALL_DIR names CYRETIX's, here one without a UI at first
+        var installDir = Directory.CreateTempSubdirectory("cyretix-install-").FullName;
+        System.Environment.SetEnvironmentVariable(CyretixEnvironment.InstallDirVariable, installDir);
+        try
+        {
+            Assert.Equal(MitevexStatusCode.OK_NoAction, await new CyretixWindowsCommunication().StartServiceAsync());
+            Assert.Equal(MitevexStatusCode.OK, await app.StartCyretixAsync());
+            Assert.Equal(MitevexStatusCode.FileNotFound, await app.StartCyretixUiAsync(showUI: true));
+
+            // The UI (a program that waits, in its place) runs hidden: a plain start leaves it, a start that asks for the window starts it
+            var ui = File.CreateSymbolicLink(Path.Combine(installDir, Path.GetFileName(CyretixEnvironment.Component.UserInterface)), "/bin/sleep").FullName;
+            using var hidden = System.Diagnostics.Process.Start(ui, "30");
+            Assert.Equal(MitevexStatusCode.OK_NoAction, await app.StartCyretixUiAsync());
+            Assert.Equal(MitevexStatusCode.OK, await app.StartCyretixUiAsync(showUI: true));
+            hidden.Kill();
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable(CyretixEnvironment.InstallDirVariable, null);
+            Directory.Delete(installDir, true);
+        }
     }
 
     [Fact]

@@ -10,7 +10,7 @@ namespace CYRETIX.Common.Services;
 public static class ComponentLauncher
 {
     /// <returns>
-    ///     OK when started, OK_NoAction when a process of the component already runs, FileNotFound when the component is
+    ///     OK when started, OK_NoAction when a process of the component already runs (and no arguments are given), FileNotFound when the component is
     ///     not installed, Failure when it could not be started.
     /// </returns>
     public static MitevexStatusCode Start(string componentPath, string? arguments = null)
@@ -19,7 +19,7 @@ public static class ComponentLauncher
         Process[] running = Process.GetProcessesByName(OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(componentPath) : Path.GetFileName(componentPath));
         foreach (Process process in running)
             process.Dispose();
-        if (running.Length > 0)
+        if (running.Length > 0 && arguments is null) // a start with arguments (the UI's show argument) is for the caller's window
             return MitevexStatusCode.OK_NoAction;
 
         if (!File.Exists(componentPath))
