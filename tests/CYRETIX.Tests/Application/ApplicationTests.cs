@@ -139,6 +139,7 @@ public class ApplicationTests(ApplicationFixture fixture) : IClassFixture<Applic
     public async Task Install_update_now_installs_the_version_with_progress()
     {
         var app = ApplicationFixture.App(DemoApp);
+        await app.GetLatestVersionAsync(propagate: true); // as an application asks first (the scheduled run may not have fetched the versions yet)
         var progress = new List<InstallProgressDto>();
         var status = await app.InstallUpdateNowAsync(new Version(2, 0, 0, 0), progressCallback: p => { lock (progress) progress.Add(p); return Task.CompletedTask; },
             installMode: InstallMode.Silent, startCyretixUiIfNotRunning: false);
