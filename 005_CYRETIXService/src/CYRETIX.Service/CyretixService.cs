@@ -253,6 +253,10 @@ internal class CyretixService : BackgroundService
           VALUES (0, {0});
         ", schemaVersion));
 
+                    // Use write-ahead logging, as EF Core does for the databases it creates, so that a reader does not make the
+                    // commit of a single-statement save (its RETURNING statement) fail at once with "database is locked".
+                    db.Database.ExecuteSqlRaw("PRAGMA journal_mode = 'wal';");
+
                     // No longer use a database connection from this context.
                     scope.Dispose();
 

@@ -17,9 +17,10 @@ public class ServiceTests
     {
         await using var service = await ServiceProcess.StartServiceAsync();
 
-        // Start-up: encrypted database, log files, firewall rule for the port
+        // Start-up: encrypted database with its write-ahead log (a reader does not fail a save), log files, firewall rule for the port
         var database = Path.Combine(service.CyretixData, "Data", "cyretix.db");
         Assert.NotEqual("SQLite format 3", Encoding.ASCII.GetString(File.ReadAllBytes(database), 0, 15));
+        Assert.True(File.Exists(database + "-wal"));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(service.CyretixData, "Logs"), "cyretix_*.json"));
         Assert.Contains($"localport={service.Port}", File.ReadAllText(Path.Combine(service.DataRoot, "netsh.rules")));
 
