@@ -57,6 +57,7 @@ public sealed class CyretixRepositoryTests : IDisposable
         int QueryVersion() => db.Database.SqlQueryRaw<int>("SELECT DatabaseSchemaVersion FROM Schema WHERE Id = 0;").ToArray()[0];
         db.UpdateSchema(typeof(CyretixDbContext).Assembly, SchemaScriptTemplate, QueryVersion,
             version => db.Database.ExecuteSqlRaw("INSERT OR REPLACE INTO Schema (Id, DatabaseSchemaVersion) VALUES (0, {0});", version));
+        db.Database.ExecuteSqlRaw("PRAGMA journal_mode = 'wal';"); // as the service's start-up
         return QueryVersion();
     }
 
