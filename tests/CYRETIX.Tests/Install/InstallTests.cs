@@ -162,8 +162,11 @@ public class InstallTests(InstallEnvironment env) : IClassFixture<InstallEnviron
 
     /// <summary>The installed version as the UI's product card and the scheduled updates see it: installed, else from the history.</summary>
     private async Task<Version?> LocalVersion(int productId)
-        => (await env.Service.CreateClient(1).GetProductVersionsAsync()).AvailableProductVersions!
-            .First(v => v.Product.ProductId == productId).Product is var product ? product.LocalInstalledVersion ?? product.LocalHistoryVersion : null;
+    {
+        var product = (await env.Service.CreateClient(1).GetProductVersionsAsync()).AvailableProductVersions!
+            .First(v => v.Product.ProductId == productId).Product;
+        return product.LocalInstalledVersion ?? product.LocalHistoryVersion;
+    }
 
     private async Task<string> History() => (await NetworkFixture.ReceivedAsync(env.MitevexPort)).ToString();
 
