@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using CYRETIX.Common.Installation;
 using CYRETIX.Common.Ipc;
@@ -183,6 +184,38 @@ public class InstallTests(InstallEnvironment env) : IClassFixture<InstallEnviron
         var (status, _) = await InstallAsync(new InstallRequestDto(Guid.Parse(InstallEnvironment.Broken1)));
         Assert.Equal(MitevexStatusCode.AipMalformed, status);
         Assert.Empty(Directory.GetFiles(Path.Combine(env.Service.CyretixData, "InstallPackages"), "DemoBroken*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task A_relayed_download_cut_half_way_fails_and_the_next_request_gets_the_whole_package()
+    {
+        // A large DemoApp 1.0.0.0 that the service has not downloaded (no scheduled job runs): a child's request is relayed from MITEVEX
+        var relay = new InstallEnvironment { MitevexPort = 62138, ServicePort = 62132 };
+        try
+        {
+            relay.WriteData(InstallEnvironment.DemoApp1);
+            File.WriteAllBytes(Path.Combine(relay.DataDir, "packages", "demoapp-1.0.0.0", "payload.bin"), RandomNumberGenerator.GetBytes(45 << 20));
+            await relay.InitializeAsync();
+            var asChild = await NetworkTests.AsChildOfAsync($"http://127.0.0.1:{relay.ServicePort}");
+            var package = Guid.Parse(InstallEnvironment.DemoApp1);
+
+            // MITEVEX goes away once the service has begun to cache the package: the relayed stream ends with a failure
+            var request = asChild.RequestInstallationPackageAsync(package, (_, _, _) => { }, _ => { });
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(relay.Service.CyretixData, "InstallPackages", "ObsafenDemo", "DemoApp_1.0.0.0.aip")), 30000));
+            relay.Mitevex.Process.Kill();
+            Assert.Equal(MitevexStatusCode.Failure, await request);
+
+            // MITEVEX is back: the same request gets MITEVEX's package, without a restart of the service
+            await relay.StartMitevexAsync();
+            var bytes = new MemoryStream();
+            Assert.Equal(MitevexStatusCode.Installation_RequestedInstallation, // downloaded and cached, not installed
+                await asChild.RequestInstallationPackageAsync(package, (_, _, _) => { }, buffer => bytes.Write(buffer.Span)));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(relay.Root, "mitevex-state", "packages", "demoapp-1.0.0.0.aip")), bytes.ToArray());
+        }
+        finally
+        {
+            await relay.DisposeAsync();
+        }
     }
 
     [Fact]

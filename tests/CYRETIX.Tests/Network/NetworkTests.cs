@@ -26,7 +26,7 @@ public class NetworkTests(NetworkFixture f) : IClassFixture<NetworkFixture>
     private static string Id(Guid id) => id.ToString();
 
     /// <summary>A client as a child CYRETIX of <paramref name="url" /> (role CyretixChild).</summary>
-    private static async Task<CyretixRequestService> AsChildOfAsync(string url)
+    internal static async Task<CyretixRequestService> AsChildOfAsync(string url)
     {
         var provider = new ServiceCollection().AddSingleton(new MitevexEndpointManager(NetworkFixture.MitevexUrl, url)).BuildServiceProvider();
         var client = new CyretixRequestService(1, "CyretixChild", new(), provider);

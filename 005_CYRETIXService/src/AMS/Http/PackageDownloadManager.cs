@@ -231,6 +231,9 @@ public sealed class PackageDownloadManager
                 catch (Exception ex)
                 {
                     Log.Error(ex, "An error occurred while attempting to download the install package.");
+                    if (PackageInfo is not null)
+                        _cache.Discard(PackageInfo);
+
                     return MitevexStatusCode.Failure;
                 }
                 finally
