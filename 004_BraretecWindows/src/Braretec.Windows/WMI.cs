@@ -354,11 +354,11 @@ namespace Braretec.Windows
 
         private void EnsureBaseBoardDataLoaded(bool rethrow = false)
         {
-            if (_baseBoardDataLoadTask?.IsCompleted == true) return;
-            if (_baseBoardDataLoadTask == null)
+            if (_baseBoardDataLoadTask?.IsCompletedSuccessfully == true) return;
+            if (_baseBoardDataLoadTask is null or { IsFaulted: true })
                 lock (_baseBoardDataLock)
                 {
-                    if (_baseBoardDataLoadTask == null)
+                    if (_baseBoardDataLoadTask is null or { IsFaulted: true })
                         _baseBoardDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_BaseBoard", delegate(ManagementBaseObject instance)
@@ -376,11 +376,11 @@ namespace Braretec.Windows
 
         private void EnsureProcessorDataLoaded(bool rethrow = false)
         {
-            if (_processorDataLoadTask?.IsCompleted == true) return;
-            if (_processorDataLoadTask == null)
+            if (_processorDataLoadTask?.IsCompletedSuccessfully == true) return;
+            if (_processorDataLoadTask is null or { IsFaulted: true })
                 lock (_processorDataLock)
                 {
-                    if (_processorDataLoadTask == null)
+                    if (_processorDataLoadTask is null or { IsFaulted: true })
                         _processorDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_Processor", delegate(ManagementBaseObject instance)
@@ -397,13 +397,13 @@ namespace Braretec.Windows
 
         private void EnsureComputerSystemDataLoaded(bool rethrow = false)
         {
-            if (_computerSystemDataLoadTask?.IsCompleted == true)
+            if (_computerSystemDataLoadTask?.IsCompletedSuccessfully == true)
                 return;
 
-            if (_computerSystemDataLoadTask == null)
+            if (_computerSystemDataLoadTask is null or { IsFaulted: true })
                 lock (_computerSystemDataLock)
                 {
-                    if (_computerSystemDataLoadTask == null)
+                    if (_computerSystemDataLoadTask is null or { IsFaulted: true })
                         _computerSystemDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_ComputerSystem", delegate(ManagementBaseObject instance)
@@ -430,11 +430,11 @@ namespace Braretec.Windows
 
         private void EnsureComputerSystemProductDataLoaded(bool rethrow = false)
         {
-            if (_computerSystemProductDataLoadTask?.IsCompleted == true) return;
-            if (_computerSystemProductDataLoadTask == null)
+            if (_computerSystemProductDataLoadTask?.IsCompletedSuccessfully == true) return;
+            if (_computerSystemProductDataLoadTask is null or { IsFaulted: true })
                 lock (_computerSystemProductDataLock)
                 {
-                    if (_computerSystemProductDataLoadTask == null)
+                    if (_computerSystemProductDataLoadTask is null or { IsFaulted: true })
                         _computerSystemProductDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_ComputerSystemProduct", delegate(ManagementBaseObject instance)
@@ -456,11 +456,11 @@ namespace Braretec.Windows
 
         private void EnsureOperatingSystemDataLoaded(bool rethrow = false)
         {
-            if (_operatingSystemDataLoadTask?.IsCompleted == true) return;
-            if (_operatingSystemDataLoadTask == null)
+            if (_operatingSystemDataLoadTask?.IsCompletedSuccessfully == true) return;
+            if (_operatingSystemDataLoadTask is null or { IsFaulted: true })
                 lock (_operatingSystemDataLock)
                 {
-                    if (_operatingSystemDataLoadTask == null)
+                    if (_operatingSystemDataLoadTask is null or { IsFaulted: true })
                         _operatingSystemDataLoadTask = Task.Run(() =>
                         {
                             GetInstance("Win32_OperatingSystem", delegate(ManagementBaseObject instance)

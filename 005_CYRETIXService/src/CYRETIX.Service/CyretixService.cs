@@ -405,7 +405,7 @@ internal class CyretixService : BackgroundService
         int attemptNumber = 0;
 
         // Build a cancellation source linked to the app-wide cancellation token. The source will cancel around the timeout.
-        CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout);
         
         // Handling WMI queries synchronously until successful should be acceptable because WMI services are limited,

@@ -33,7 +33,7 @@ public static class FirewallManager
                                     UseShellExecute = false,
                                     CreateNoWindow = true,
                                 };
-        Process process = new()
+        using Process process = new()
                           {
                               StartInfo = info,
                           };

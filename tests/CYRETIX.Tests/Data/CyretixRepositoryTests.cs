@@ -202,6 +202,9 @@ public sealed class CyretixRepositoryTests : IDisposable
         RegisterWithLocalMachine(repo);
         repo.UpsertProduct(Product(3));
 
+        // A child's record, kept by its parent and synced upstream
+        repo.UpsertMachineInformation(new MachineInformationDto(_childId, CyretixRole.CLIENT, null, null, Hardware("child")));
+        Assert.Equal(MitevexStatusCode.Success, repo.UpsertProductApplicationData(new ProductApplicationDataDto(_childId, 3, DateTime.UtcNow.AddMinutes(-2), "{\"child\":1}")));
         var first = new ProductApplicationDataDto(null, 3, DateTime.UtcNow.AddMinutes(-1), "{\"a\":1}");
         var second = new ProductApplicationDataDto(null, 3, DateTime.UtcNow, "{\"a\":2}");
         Assert.Equal(MitevexStatusCode.Success, repo.UpsertProductApplicationData(first));
@@ -210,13 +213,14 @@ public sealed class CyretixRepositoryTests : IDisposable
         Assert.Equal("{\"a\":2}", repo.GetLatestProductApplicationData(3).productAppDataDto!.AppData);
 
         var outOfSync = repo.GetOutOfSyncProductAppData().productAppDataDtos!.ToList();
-        Assert.Equal(2, outOfSync.Count);
+        Assert.Equal(3, outOfSync.Count);
         foreach (var appData in outOfSync)
             Assert.Equal(MitevexStatusCode.Success, repo.FlagProductAppDataAsSynced(appData));
         Assert.Empty(repo.GetOutOfSyncProductAppData().productAppDataDtos!);
 
-        // Synced records other than the latest one are deleted
+        // Synced records of this machine other than the latest one are deleted; other machines' records stay
         Assert.Equal(MitevexStatusCode.Success, repo.DeleteOldProductAppData());
+        Assert.Equal("{\"child\":1}", repo.GetLatestProductApplicationData(3, _childId).productAppDataDto!.AppData);
         Assert.Equal(MitevexStatusCode.NotFound, repo.FlagProductAppDataAsSynced(outOfSync.Single(a => a.AppData == "{\"a\":1}")));
         Assert.Equal("{\"a\":2}", repo.GetLatestProductApplicationData(3, _machineId).productAppDataDto!.AppData);
     }

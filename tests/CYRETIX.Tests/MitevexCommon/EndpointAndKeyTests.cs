@@ -1,6 +1,9 @@
 using System.Text.Json;
 using MITEVEX.Common.Authentication;
 using MITEVEX.Common.Http;
+using MITEVEX.Common.Models;
+using Serilog;
+using Destructurama;
 using Xunit;
 
 namespace CYRETIX.Tests.MitevexCommon;
@@ -43,5 +46,16 @@ public class EndpointAndKeyTests
         Assert.False(CyretixKey.IsValid(new CyretixKey { Timestamp = key.Timestamp, Nonce = "other", Signature = key.Signature }));
         Assert.False(CyretixKey.IsValid(new CyretixKey { Timestamp = key.Timestamp - 600_000, Nonce = key.Nonce, Signature = key.Signature }));
         Assert.False(CyretixKey.IsValid(new CyretixKey()));
+    }
+
+    [Fact]
+    public void TheMachineSecretOfARegistrationIsNotLogged()
+    {
+        // The service's Serilog settings destructure with the attributes (appsettings.json: UsingAttributes)
+        var logger = new LoggerConfiguration().Destructure.UsingAttributes().CreateLogger();
+        logger.BindProperty("RegistrationInformation", new RegistrationInformationDto(new EntityDto(7, 70, "Farm"), Guid.NewGuid(), "the-secret"), true, out var property);
+
+        Assert.Contains("Farm", property!.Value.ToString());
+        Assert.DoesNotContain("the-secret", property.Value.ToString());
     }
 }

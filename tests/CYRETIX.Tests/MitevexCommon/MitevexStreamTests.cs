@@ -81,4 +81,15 @@ public class MitevexStreamTests
         Assert.Equal(MitevexStatusCode.OK, status);
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, buffers.SelectMany(b => b.ToArray()));
     }
+
+    [Fact]
+    public void TheReaderAdvancesByTheBytesItReadForBoolsAndEnums()
+    {
+        var reader = new MitevexStream.MemoryReader(new byte[] { 1, (byte)InstallState.Installing, 42 });
+
+        Assert.True(reader.TryRead(out bool flag) && flag);
+        Assert.True(reader.TryRead(out InstallState state));
+        Assert.True(reader.TryRead(out byte last));
+        Assert.Equal((InstallState.Installing, (byte)42), (state, last));
+    }
 }

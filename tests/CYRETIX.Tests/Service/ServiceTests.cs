@@ -34,6 +34,9 @@ public class ServiceTests
         Assert.False(state!.IsConfigured);
 
         Assert.Equal(MitevexStatusCode.CYRETIX_NotConfigured_ConfigureRequired, (await ui.GetMachineIdAsync()).Status);
+        var (syncResult, syncStatus) = await ui.SynchronizeMachineInformationAsync();
+        Assert.Equal(MitevexStatusCode.CyretixNotRegisteredWithMitevexOrCyretixParent, syncStatus);
+        Assert.NotNull(syncResult); // an empty result, as the other synchronizations give
         Assert.Equal(MitevexStatusCode.CYRETIX_NotConfigured_ConfigureRequired, (await service.CreateClient(5).GetCyretixStateAsync()).Status);
 
         var (resetState, resetStatus) = await ui.ResetCyretixAsync(CyretixResetOptions.Config | CyretixResetOptions.Products);

@@ -150,9 +150,9 @@ public static class MitevexStream
         catch (Exception ex)
         {
             Log.Error(ex, "An error occurred during the MITEVEX Stream.");
-            await stream.WriteAsync(new [] { (byte)SegmentType.EndOfStream }, cancellationToken);
-            await stream.WriteAsync(BitConverter.GetBytes((int)MitevexStatusCode.CommunicationFailed), cancellationToken);
-            await stream.FlushAsync(cancellationToken);
+            await stream.WriteAsync(new [] { (byte)SegmentType.EndOfStream }, CancellationToken.None); // the token may be what ended it
+            await stream.WriteAsync(BitConverter.GetBytes((int)MitevexStatusCode.CommunicationFailed), CancellationToken.None);
+            await stream.FlushAsync(CancellationToken.None);
         }
     }
 
@@ -288,7 +288,7 @@ public static class MitevexStream
             if (RuntimeHelpers.IsReferenceOrContainsReferences<T>())
                 return false;
             
-            var size = Marshal.SizeOf(value);
+            var size = Unsafe.SizeOf<T>(); // the bytes MemoryMarshal.TryRead reads (a bool is one, an enum its underlying type)
             
             if (!MemoryMarshal.TryRead(Buffer.Span[Position..], out value)) // false when fewer bytes remain
                 return false;
@@ -328,10 +328,15 @@ public static class MitevexStream
         var buffer = new byte[stride ?? DefaultStride];
         int bytesRead;
 
-        while ((bytesRead = await stream.ReadAsync(buffer)) > 0) 
-            yield return buffer.AsMemory(0, bytesRead);
-
-        stream.Dispose();
+        try
+        {
+            while ((bytesRead = await stream.ReadAsync(buffer)) > 0) 
+                yield return buffer.AsMemory(0, bytesRead);
+        }
+        finally // also when the enumeration stops early
+        {
+            stream.Dispose();
+        }
     }
 
     /// <summary>

@@ -231,7 +231,7 @@ public abstract partial class AipInstallerBase
 
     protected string DetemplateVariable(string value)
     {
-        return InstallVariableKeyPattern().Replace(value, match => _installVariables[match.Value].DefaultValue);
+        return InstallVariableKeyPattern().Replace(value, match => _installVariables.TryGetValue(match.Value, out var variable) ? variable.DefaultValue : match.Value);
     }
 
     [GeneratedRegex(@"[^A-Za-z0-9_]")]

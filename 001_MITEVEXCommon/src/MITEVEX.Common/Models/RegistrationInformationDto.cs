@@ -1,3 +1,5 @@
+using Destructurama.Attributed;
+
 namespace MITEVEX.Common.Models;
 
 /// <summary>
@@ -27,6 +29,7 @@ public class RegistrationInformationDto : ValueEquatable
 	/// <summary>
 	/// The machine specific activation secret code
 	/// </summary>
+	[NotLogged]
 	public string? MachineSecret { get; set; }
 
 	protected override IEnumerable<object>? GetPropertyValues()

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
@@ -20,11 +21,14 @@ public sealed class PackageDownloadManager
     private static readonly Dictionary<Guid, PackageDownloadManager> _downloadManagers = new();
     private static readonly Lock _downloadManagerLock = new();
 
-    public static bool IsDownloading(Guid packageId, [NotNullWhen(true)] out PackageDownloadManager? downloadManager) =>
-        _downloadManagers.TryGetValue(
-            packageId,
-            out downloadManager) &&
-        !downloadManager.DownloadTask.IsCompleted;
+    public static bool IsDownloading(Guid packageId, [NotNullWhen(true)] out PackageDownloadManager? downloadManager)
+    {
+        using var lockScope = _downloadManagerLock.EnterScope();
+        return _downloadManagers.TryGetValue(
+                packageId,
+                out downloadManager) &&
+            !downloadManager.DownloadTask.IsCompleted;
+    }
 
     public static PackageDownloadManager? TryStartDownloading(
         Guid packageId,
@@ -66,7 +70,7 @@ public sealed class PackageDownloadManager
     public Guid RequestId { get; }
     public Guid? CallerMachineId { get; }
     public bool InstallIfAutomatic { get; private set; }
-    public List<Func<InstallProgressDto, Task>> ProgressCallbacks { get; }
+    public ConcurrentBag<Func<InstallProgressDto, Task>> ProgressCallbacks { get; }
     public Task<MitevexStatusCode> DownloadTask { get; private set; }
 
     public InstallPackageInformationDto? PackageInfo
@@ -131,7 +135,7 @@ public sealed class PackageDownloadManager
         _headerCallback = headerCallback;
         _buffersCallback = buffersCallback;
 
-        ProgressCallbacks = new List<Func<InstallProgressDto, Task>>();
+        ProgressCallbacks = new ConcurrentBag<Func<InstallProgressDto, Task>>();
         _progress = new InstallProgressDto(InstallState.Requesting);
 
         RequestId = requestId;

@@ -39,7 +39,8 @@ namespace CYRETIX.Service.Data
 		public virtual DbSet<Schema> Schemata { get; set; }
 
 		/// <summary>
-		/// Stores <see cref="Version"/> properties as text (e.g. "1.2.3.4"), so they can be compared in queries.
+		/// Stores <see cref="Version"/> properties as text (e.g. "1.2.3.4"). Text does not order as versions do (1.10 &lt; 1.9),
+		/// so versions are compared in memory, not in queries.
 		/// </summary>
 		protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
 			=> configurationBuilder.Properties<Version>().HaveConversion<VersionToStringConverter>();

@@ -54,7 +54,7 @@ namespace CYRETIX.Service.Data
                                                                .ThenInclude(p => p.ProductFamily)
                                                                .Include(pad => pad.Product)
                                                                .ThenInclude(p => p.ProductVersion)
-                                                               .Where(pad => pad.IsSyncedWithServer)
+                                                               .Where(pad => pad.IsSyncedWithServer && pad.MachineInformation.MachineId == Config.MachineId)
                                                                .AsEnumerable()
                                                                .Except(productAppData);
 

@@ -630,7 +630,7 @@ public class RequestManager
             {
                 // MITEVEX will return "Success" when the download is at 100% but the install (and cache process) is still in progress on CYRETIX.
                 // We'll manually return a 206 instead to indicate package is still being worked on.
-                if (installProgress != null)
+                if (installProgress is { InstallState: InstallState.Complete or InstallState.Downloaded })
                 {
                     installProgress.InstallState = InstallState.Installing;
                 }

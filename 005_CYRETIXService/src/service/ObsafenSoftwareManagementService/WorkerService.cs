@@ -25,7 +25,16 @@ public class WorkerService : BackgroundService
             while (!stoppingToken.IsCancellationRequested)
             {
                 foreach (var executable in _executable.ScheduledExecutables)
-                    await executable.TryExecuteIntervalAsync(stoppingToken);
+                {
+                    try
+                    {
+                        await executable.TryExecuteIntervalAsync(stoppingToken);
+                    }
+                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) // one failed run does not end the schedule
+                    {
+                        Log.Error(ex, "{ExecutableName} failed.", executable.Name);
+                    }
+                }
                 await Task.Delay(_config.Intervals.ExecutionThreshold, stoppingToken);
             }
         }

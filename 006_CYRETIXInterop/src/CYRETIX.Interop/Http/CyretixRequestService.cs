@@ -266,8 +266,11 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
     public Task<(CyretixStateDto? State, MitevexStatusCode Status)> ResetCyretixAsync(CyretixResetOptions options)
         => CallAsync<CyretixStateDto>(HttpMethod.Post, LocalControllerUri, "ResetCyretix", Json(options));
 
-    public Task<(BulkOperationStatusDto<MachineInformationDto> SynchronizationStatus, MitevexStatusCode Status)> SynchronizeMachineInformationAsync(bool propagate = false)
-        => CallAsync<BulkOperationStatusDto<MachineInformationDto>>(HttpMethod.Post, LocalControllerUri, $"SynchronizeMachineInformation?propagate={propagate}");
+    public async Task<(BulkOperationStatusDto<MachineInformationDto> SynchronizationStatus, MitevexStatusCode Status)> SynchronizeMachineInformationAsync(bool propagate = false)
+    {
+        var (result, status) = await CallAsync<BulkOperationStatusDto<MachineInformationDto>>(HttpMethod.Post, LocalControllerUri, $"SynchronizeMachineInformation?propagate={propagate}");
+        return (result ?? new(), status); // as the other synchronizations: an empty result when the request fails
+    }
 
     public Task<(IEnumerable<ProductVersionDto>? AvailableProductVersions, MitevexStatusCode Status)> GetProductVersionsAsync(bool propagate = false)
         => CallAsync<IEnumerable<ProductVersionDto>>(HttpMethod.Get, LocalControllerUri, $"RequestProductVersions?propagate={propagate}");
@@ -360,8 +363,16 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
         var (result, status) = await CallAsync<BulkOperationStatusDto<string>>(HttpMethod.Post, Upstream(), $"UploadLogs?propagate={propagate}&machineId={machineId}", () =>
         {
             var form = new MultipartFormDataContent();
-            foreach (var path in paths)
-                form.Add(new StreamContent(File.OpenRead(path)), "files", Path.GetFileName(path));
+            try
+            {
+                foreach (var path in paths)
+                    form.Add(new StreamContent(File.OpenRead(path)), "files", Path.GetFileName(path));
+            }
+            catch
+            {
+                form.Dispose(); // and the files it opened so far
+                throw;
+            }
             return form;
         }, requestIdOverride, callerMachineIdOverride);
 

@@ -28,7 +28,7 @@ namespace CYRETIX.Service.Data.Tables
         {
             get => InstalledVersionString is null 
                 ? null 
-                : new Version(InstalledVersionString);
+                : new Version(InstalledVersionString.Split('-', '+')[0]); // without a pre-release or build suffix
             set => InstalledVersionString = value?.ToString();
         }
 
@@ -45,7 +45,7 @@ namespace CYRETIX.Service.Data.Tables
         {
             get => HistoryVersionString is null 
                 ? null 
-                : new Version(HistoryVersionString);
+                : new Version(HistoryVersionString.Split('-', '+')[0]);
             set => HistoryVersionString = value?.ToString();
         }
 

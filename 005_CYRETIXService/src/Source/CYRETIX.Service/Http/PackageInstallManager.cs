@@ -9,6 +9,7 @@ using CYRETIX.Common.Ipc.Interfaces;
 using CYRETIX.Service.Configuration;
 using CYRETIX.Service.Data.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
@@ -55,7 +56,7 @@ public sealed class PackageInstallManager
     /// <summary>
     ///     Gets the collection of asynchronous callbacks invoked to report installation progress updates.
     /// </summary>
-    public List<Func<InstallProgressDto, Task>> ProgressCallbacks { get; }
+    public ConcurrentBag<Func<InstallProgressDto, Task>> ProgressCallbacks { get; }
 
     private PackageInstallManager(InstallRequestDto installRequest, IServiceProvider provider)
     {
@@ -81,6 +82,7 @@ public sealed class PackageInstallManager
                 if (status.IsErrorCode())
                 {
                     Log.Error("An error occurred while getting the product with ProductId: {ProductId}", ProductId);
+                    return status;
                 }
 
                 Log.Debug("CYRETIX is preparing to install {ProductName} version {Version}...", currentProduct.Name, installRequest.Version);
@@ -211,6 +213,7 @@ public sealed class PackageInstallManager
     /// </returns>
     public static bool IsInstalling(Guid packageId, [NotNullWhen(true)] out PackageInstallManager? installManager)
     {
+        using var lockScope = _installManagerLock.EnterScope(); // a manager is added and its task set under the lock
         return _installManagers.TryGetValue(packageId, out installManager) && !installManager.InstallTask.IsCompleted;
     }
 
@@ -231,6 +234,7 @@ public sealed class PackageInstallManager
     /// </returns>
     public static bool IsInstalling(int productId, [NotNullWhen(true)] out PackageInstallManager? installManager)
     {
+        using var lockScope = _installManagerLock.EnterScope();
         return _installManagers.Values.TryGetEntity(installer => installer.ProductId == productId, out installManager);
     }
 
@@ -502,6 +506,7 @@ public sealed class PackageInstallManager
                 return false;
             }
 
+            process.Dispose(); // Dispose releases only the processes still in the list
             return _processesToKill.Remove(process);
         }
 

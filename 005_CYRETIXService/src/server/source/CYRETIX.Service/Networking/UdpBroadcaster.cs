@@ -28,8 +28,11 @@ namespace CYRETIX.Service.Http
         {
             IsBroadcasting = true;
             IsListening    = false;
+            _listenCts?.Cancel();
+            _broadcastCts?.Cancel(); // an earlier broadcast ends
 
             _broadcastCts = new CancellationTokenSource();
+            var token = _broadcastCts.Token; // this loop's own token, not a later one
 
             _broadcastTask = Task.Run(() =>
             {
@@ -37,12 +40,12 @@ namespace CYRETIX.Service.Http
                 var endpoint = new IPEndPoint(IPAddress.Broadcast, (int)_requests.UdpPort);
                 var data     = Encoding.UTF8.GetBytes(message);
 
-                while (!_broadcastCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
                         client.Send(data, data.Length, endpoint);
-                        _broadcastCts.Token.WaitHandle.WaitOne(interval);
+                        token.WaitHandle.WaitOne(interval);
                     }
                     catch (SocketException sex) when (sex.SocketErrorCode == SocketError.Interrupted)
                     {
@@ -68,15 +71,18 @@ namespace CYRETIX.Service.Http
         {
             IsBroadcasting = false;
             IsListening    = true;
+            _broadcastCts?.Cancel();
+            _listenCts?.Cancel();
 
             _listenCts = new CancellationTokenSource();
+            var token = _listenCts.Token;
 
             _listenTask = Task.Run(() =>
             {
                 using var client = new UdpClient((int)_requests.UdpPort);
-                using var registration = _listenCts.Token.Register(client.Close);
+                using var registration = token.Register(client.Close);
 
-                while (!_listenCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -84,9 +90,16 @@ namespace CYRETIX.Service.Http
                         var data     = client.Receive(ref endpoint);
                         var message  = Encoding.UTF8.GetString(data);
 
-                        if (!_listenCts.Token.IsCancellationRequested)
+                        if (!token.IsCancellationRequested)
                         {
-                            callback(endpoint, message);
+                            try
+                            {
+                                callback(endpoint, message);
+                            }
+                            catch (Exception ex) // one message's failure does not end listening
+                            {
+                                Log.Error(ex, "An error occurred while handling a UDP message.");
+                            }
                         }
                     }
                     catch (SocketException sex) when (sex.SocketErrorCode == SocketError.Interrupted)
