@@ -52,12 +52,12 @@ namespace Braretec.Logging
             var objects = new List<object>();
             var msg = new StringBuilder();
 
-            void AppendIfNotNull(string message, object obj)
+            void AppendIfNotNull(string message, object value)
             {
-                if (obj != null)
+                if (value != null)
                 {
                     msg.AppendLine(message);
-                    objects.Add(obj);
+                    objects.Add(value);
                 }
             }
 
