@@ -24,8 +24,8 @@ namespace Braretec.Logging.Windows
         public static LoggerConfiguration EnrichWithBraretecContext(this LoggerConfiguration config, string applicationName)
         {
             var applicationVersion = Assembly.GetVersion();
-            var correlationId = System.Guid.NewGuid();
-            var context = new BraretecContext(applicationName, applicationVersion, correlationId);
+            var sessionId = System.Guid.NewGuid();
+            var context = new BraretecContext(applicationName, applicationVersion, sessionId);
             return config.EnrichWithBraretecContext(context);
         }
 
