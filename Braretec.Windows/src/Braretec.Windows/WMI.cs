@@ -525,10 +525,10 @@ namespace Braretec.Windows
             {
             }
 
-            object valueObj = null;
+            object value = null;
             try
             {
-                valueObj = instance.GetPropertyValue(propertyName);
+                value = instance.GetPropertyValue(propertyName);
             }
             catch (Exception e)
             {
@@ -537,10 +537,10 @@ namespace Braretec.Windows
                 return default;
             }
 
-            if (valueObj is T tObj) return tObj;
+            if (value is T typedValue) return typedValue;
             try
             {
-                return (T)valueObj;
+                return (T)value;
             }
             catch (Exception e)
             {
@@ -550,7 +550,7 @@ namespace Braretec.Windows
 
             try
             {
-                return (T)Convert.ChangeType(valueObj, typeof(T));
+                return (T)Convert.ChangeType(value, typeof(T));
             }
             catch (Exception e)
             {
