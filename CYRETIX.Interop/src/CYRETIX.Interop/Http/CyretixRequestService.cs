@@ -314,9 +314,9 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
     public Task<MitevexStatusCode> UnregisterAsync(int clientGlobalId, Guid machineId, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null)
         => StatusAsync(HttpMethod.Post, Upstream(), $"RemoveRegisteredEntity?clientGlobalId={clientGlobalId}&machineId={machineId}", null, requestIdOverride, callerMachineIdOverride);
 
-    public Task<(Guid? MachineId, MitevexStatusCode Status)> RequestCyretixChildMachineIdAsync(MachineInformationDto childMachineInfo, Guid? requestId = null,
+    public Task<(Guid? MachineId, MitevexStatusCode Status)> RequestCyretixChildMachineIdAsync(MachineInformationDto childMachineInfo, Guid? requestIdOverride = null,
         Guid? callerMachineIdOverride = null, Uri? controllerUriOverride = null)
-        => CallAsync<Guid?>(HttpMethod.Post, Upstream(controllerUriOverride), "RequestCyretixChildMachineId", Json(childMachineInfo), requestId, callerMachineIdOverride);
+        => CallAsync<Guid?>(HttpMethod.Post, Upstream(controllerUriOverride), "RequestCyretixChildMachineId", Json(childMachineInfo), requestIdOverride, callerMachineIdOverride);
 
     public Task<(IEnumerable<ProductVersionDto>? AvailableProductVersions, MitevexStatusCode Status)> RequestProductVersionsAsync(bool propagate = false,
         Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null)

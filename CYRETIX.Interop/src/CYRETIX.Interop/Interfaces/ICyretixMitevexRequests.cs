@@ -18,7 +18,7 @@ public interface ICyretixMitevexRequests
     Task<MitevexStatusCode> UnregisterAsync(int clientGlobalId, Guid machineId, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null);
 
     // Module functions
-    Task<(Guid? MachineId, MitevexStatusCode Status)> RequestCyretixChildMachineIdAsync(MachineInformationDto childMachineInfo, Guid? requestId = null, Guid? callerMachineIdOverride = null, Uri? controllerUriOverride = null);
+    Task<(Guid? MachineId, MitevexStatusCode Status)> RequestCyretixChildMachineIdAsync(MachineInformationDto childMachineInfo, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null, Uri? controllerUriOverride = null);
     Task<(IEnumerable<ProductVersionDto>? AvailableProductVersions, MitevexStatusCode Status)> RequestProductVersionsAsync(bool propagate = false, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null);
     Task<MitevexStatusCode> GetRemoteDownloadProgressAsync(Guid packageId, Func<InstallProgressDto, Task> progressCallback, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null);
     Task<MitevexStatusCode> RequestInstallationPackageAsync(Guid packageId, Action<InstallPackageInformationDto, long, Dictionary<string, string>?> headerCallback, Action<Memory<byte>> buffersCallback, Guid? requestIdOverride = null, Guid? callerMachineIdOverride = null);
