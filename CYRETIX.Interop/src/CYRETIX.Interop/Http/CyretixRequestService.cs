@@ -111,7 +111,7 @@ public class CyretixRequestService : ICyretixRequests, ICyretixUiRequests, ICyre
             return await SendAsync(method, controllerUri, action, content, requestIdOverride, callerMachineIdOverride, streamed, timeout, false);
         }
 
-        return (response, response.StatusCode == HttpStatusCode.NoContent ? MitevexStatusCode.OK : (MitevexStatusCode)(int)response.StatusCode);
+        return (response, response.StatusCode == HttpStatusCode.NoContent ? MitevexStatusCode.OK : (MitevexStatusCode)response.StatusCode);
     }
 
     private async Task<(T? Value, MitevexStatusCode Status)> CallAsync<T>(HttpMethod method, Uri controllerUri, string action, Func<HttpContent>? content = null,
