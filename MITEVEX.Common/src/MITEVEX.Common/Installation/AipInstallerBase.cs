@@ -16,7 +16,7 @@ public abstract partial class AipInstallerBase
 {
     public readonly InstallRequestDto InstallRequest;
     public readonly InstallPackageInformationDto InstallPackageInfo;
-    public readonly string PackageDir;
+    public readonly string PackagePath;
     public readonly string ExtractedPackageDir;
     public readonly InstallProcedure InstallProcedure;
 
@@ -42,7 +42,7 @@ public abstract partial class AipInstallerBase
 
         InstallRequest = installRequest;
 
-        OpenAipPackage(InstallRequest, out PackageDir, out ExtractedPackageDir, out InstallProcedure);
+        OpenAipPackage(InstallRequest, out PackagePath, out ExtractedPackageDir, out InstallProcedure);
         InstallPackageInfo = InstallRequest.InstallPackage;
 
         _installVariables = CollectInstallVariables(initialInstallVariables);
@@ -119,19 +119,19 @@ public abstract partial class AipInstallerBase
         }
     }
 
-    protected static void OpenAipPackage(string packageDir, out string extractedPackageDir, out InstallProcedure installProcedure, out InstallMode procedureInstallMode)
+    protected static void OpenAipPackage(string packagePath, out string extractedPackageDir, out InstallProcedure installProcedure, out InstallMode procedureInstallMode)
     {
-        extractedPackageDir = ExtractAipFile(packageDir);
+        extractedPackageDir = ExtractAipFile(packagePath);
         installProcedure = DeserializeProcedureFile(extractedPackageDir);
         procedureInstallMode = installProcedure.ExecutionType.HasFlag(InstallPackageExecutionType.Silent)
             ? InstallMode.SilentInstall
             : InstallMode.Install;
     }
 
-    protected static void OpenAipPackage(InstallRequestDto installRequest, out string packageDir, out string extractedPackageDir, out InstallProcedure installProcedure)
+    protected static void OpenAipPackage(InstallRequestDto installRequest, out string packagePath, out string extractedPackageDir, out InstallProcedure installProcedure)
     {
-        packageDir = installRequest.FilePathOverride ?? installRequest.InstallPackage.FilePath;
-        OpenAipPackage(packageDir, out extractedPackageDir, out installProcedure, out InstallMode procedureInstallMode);
+        packagePath = installRequest.FilePathOverride ?? installRequest.InstallPackage.FilePath;
+        OpenAipPackage(packagePath, out extractedPackageDir, out installProcedure, out InstallMode procedureInstallMode);
         if (installRequest.InstallMode == InstallMode.ProcedureDefault) {
             installRequest.InstallMode = procedureInstallMode;
         }
@@ -159,18 +159,18 @@ public abstract partial class AipInstallerBase
         return (installProcedure, MitevexStatusCode.OK);
     }
 
-    public static (InstallProcedure? installProcedure, MitevexStatusCode status) GetProcedure(string packageDir, out InstallMode procedureInstallMode)
+    public static (InstallProcedure? installProcedure, MitevexStatusCode status) GetProcedure(string packagePath, out InstallMode procedureInstallMode)
     {
         procedureInstallMode = InstallMode.ProcedureDefault;
-        if (string.IsNullOrWhiteSpace(packageDir)) {
-            Log.Error("Cannot extract package procedure definition: The package at path '{PackagePath}' does not exist.", packageDir);
+        if (string.IsNullOrWhiteSpace(packagePath)) {
+            Log.Error("Cannot extract package procedure definition: The package at path '{PackagePath}' does not exist.", packagePath);
             return (null, MitevexStatusCode.NotFound);
         }
 
         InstallProcedure? installProcedure;
         string extractedPackageDir;
         try {
-            OpenAipPackage(packageDir, out extractedPackageDir, out installProcedure, out procedureInstallMode);
+            OpenAipPackage(packagePath, out extractedPackageDir, out installProcedure, out procedureInstallMode);
         }
         catch (Exception ex) {
             Log.Error(ex, "The package could not be deserialized.");
