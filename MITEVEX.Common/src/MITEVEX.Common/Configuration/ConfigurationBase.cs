@@ -22,14 +22,14 @@ public abstract class ConfigurationBase
             throw new InvalidOperationException("The configuration is in an invalid state. See earlier errors for details.");
     }
 
-    protected bool ConfigValueExists(string key, [NotNullWhen(true)] object? adjustedValue)
+    protected bool ConfigValueExists(string key, [NotNullWhen(true)] object? defaultValue)
     {
         if (Configuration.GetSection(key).Value != null)
             return true;
 
-        if (adjustedValue != null)
+        if (defaultValue != null)
         {
-            Log.Debug("A value for Key: {Key} was not specified in the configuration, but a default value was provided. DefaultValue: {@DefaultValue}", key, adjustedValue);
+            Log.Debug("A value for Key: {Key} was not specified in the configuration, but a default value was provided. DefaultValue: {@DefaultValue}", key, defaultValue);
             return true;
         }
 

@@ -45,7 +45,7 @@ namespace MITEVEX.Common.Models
 
         public ProcessStartInfo ToProcessStartInfo(Installation.Enums.InstallMode installMode, out Installation.Enums.InstallMode newInstallMode)
         {
-            ProcessStartInfo p = new ProcessStartInfo();
+            ProcessStartInfo startInfo = new ProcessStartInfo();
 
             newInstallMode = installMode;
 
@@ -58,11 +58,11 @@ namespace MITEVEX.Common.Models
                 _ => null
             };
 
-            p.Arguments = args ?? string.Empty;
+            startInfo.Arguments = args ?? string.Empty;
 
             if (FileName != null)
             {
-                p.FileName = FileName;
+                startInfo.FileName = FileName;
             }
 
             if (installMode == Installation.Enums.InstallMode.SilentInstall && SilentArguments == null) // if no silent arguments, switch silent to interactive
@@ -70,32 +70,32 @@ namespace MITEVEX.Common.Models
                 newInstallMode = Installation.Enums.InstallMode.InteractiveInstall;
             }
 
-            p.UseShellExecute = true;
-            p.CreateNoWindow = false;
-            p.WindowStyle = newInstallMode == Installation.Enums.InstallMode.SilentInstall ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
+            startInfo.UseShellExecute = true;
+            startInfo.CreateNoWindow = false;
+            startInfo.WindowStyle = newInstallMode == Installation.Enums.InstallMode.SilentInstall ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
 
-            return p;
+            return startInfo;
         }
 
         public ProcessStartInfo ToProcessStartInfo()
         {
-            ProcessStartInfo p = new ProcessStartInfo();
+            ProcessStartInfo startInfo = new ProcessStartInfo();
 
             if (FileName != null)
             {
-                p.FileName = FileName;
+                startInfo.FileName = FileName;
             }
 
             if (Arguments != null)
             {
-                p.Arguments = Arguments;
+                startInfo.Arguments = Arguments;
             }
 
-            p.UseShellExecute = UseShellExecute;
-            p.CreateNoWindow = CreateNoWindow;
-            p.WindowStyle = WindowStyle;
+            startInfo.UseShellExecute = UseShellExecute;
+            startInfo.CreateNoWindow = CreateNoWindow;
+            startInfo.WindowStyle = WindowStyle;
 
-            return p;
+            return startInfo;
         }
 
         public static ProcessStartInfoDto FromProcessStartInfo(ProcessStartInfo startInfo)
