@@ -42,7 +42,7 @@ public static class ExceptionLogging
         if (propertyValues.Length > 0)
             Console.Error.WriteLine($"[{string.Join(", ", propertyValues)}]");
 
-        var innerException = (Exception?)exception;
+        var innerException = exception;
 
         do
         {

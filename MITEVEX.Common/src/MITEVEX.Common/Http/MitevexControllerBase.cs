@@ -75,7 +75,7 @@ public abstract class MitevexControllerBase : Controller
             }
             catch (Exception ex) {
                 Log.Error(ex, "An unknown error occurred while responding to the request.");
-                return StatusCode(600);
+                return StatusCode((int)MitevexStatusCode.UnknownError);
             }
         });
     }
@@ -94,7 +94,7 @@ public abstract class MitevexControllerBase : Controller
             }
             catch (Exception ex) {
                 Log.Error(ex, "An unknown error occurred while responding to the request.");
-                return StatusCode(600);
+                return StatusCode((int)MitevexStatusCode.UnknownError);
             }
         });
     }

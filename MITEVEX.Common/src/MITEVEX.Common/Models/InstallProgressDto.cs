@@ -90,15 +90,13 @@ namespace MITEVEX.Common.Models
                 return null;
             }
 
-            InstallProgressDto dto = new InstallProgressDto((InstallState)installState)
+            return new InstallProgressDto((InstallState)installState)
             {
                 FileSizeBytes = fileSizeBytes,
                 DownloadedBytes = downloadedBytes,
                 CurrentStep = currentStep,
                 NotifyAppExitOnStep = notifyAppExitOnStep
             };
-
-            return dto;
         }
     }
 }

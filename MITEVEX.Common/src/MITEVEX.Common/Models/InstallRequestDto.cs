@@ -61,8 +61,7 @@ namespace MITEVEX.Common.Models
 
         protected override IEnumerable<object> GetPropertyValues()
         {
-            object[] hashableObjects = { InstallPackage, PackageId, ProductId, Version, LocalVersion, RequestType, InstallMode, ProcessId, ProcessShutdownTimeout, FilePathOverride, SuppressAppExitNotification };
-            return hashableObjects;
+            return new object[] { InstallPackage, PackageId, ProductId, Version, LocalVersion, RequestType, InstallMode, ProcessId, ProcessShutdownTimeout, FilePathOverride, SuppressAppExitNotification };
         }
 
         public byte[] Serialize()
