@@ -2,7 +2,6 @@ using MITEVEX.Common;
 using MITEVEX.Common.Models;
 using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
-using MITEVEX.Common.Helpers;
 using MITEVEX.Common.Models.Licensing;
 using CYRETIX.Interop.Interfaces;
 using CYRETIX.Service.Configuration;

@@ -10,7 +10,6 @@ using MITEVEX.Common.Enums;
 using MITEVEX.Common.Extensions;
 using MITEVEX.Common.Http;
 using static MITEVEX.Common.Http.MitevexStream;
-using MITEVEX.Common.Http.Request;
 using MITEVEX.Common.Installation.Enums;
 using MITEVEX.Common.Models;
 using MITEVEX.Common.Models.Licensing;
