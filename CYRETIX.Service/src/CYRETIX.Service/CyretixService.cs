@@ -61,12 +61,12 @@ internal class CyretixService : BackgroundService
         {
             Log.Information("The application has started.");
 
-            // Create the WebApplication builder. This automatically adds many services to the service profider'soperty.
+            // Create the WebApplication builder. This automatically adds many services to the service provider.
             // This also registers providers for Microsoft.Extensions.Configuration (configuration).
             string[] args = Environment.GetCommandLineArgs();
             WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
 
-            // Add additional JSON files to the default configuration profider.
+            // Add additional JSON files to the default configuration provider.
             // Later configuration providers override settings registered by former providers.
             builder.Configuration
                 .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
@@ -120,8 +120,8 @@ internal class CyretixService : BackgroundService
             builder.Services.AddSingleton<MitevexEndpointManager>(services =>
             {
                 AppConfig config = services.GetRequiredService<AppConfig>();
-                CyretixRepository dataContext = (CyretixRepository)services.GetRequiredService<ICyretixRepository>();
-                return new MitevexEndpointManager(config.Http.MitevexUrl, dataContext.CyretixParentUrl);
+                ICyretixRepository repository = services.GetRequiredService<ICyretixRepository>();
+                return new MitevexEndpointManager(config.Http.MitevexUrl, repository.CyretixParentUrl);
             });
             builder.Services.AddSingleton<ICyretixMitevexRequests, CyretixMitevexRequestService>();
 
@@ -132,7 +132,7 @@ internal class CyretixService : BackgroundService
             // Add controller services.
             builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true); // the DTOs' non-nullable members may be null or empty (e.g. hardware information)
 
-            // Setup ApiVerisoning.
+            // Set up API versioning.
             // Add a configuration action so that the API version is hard-coded and the request will not fail.
             builder.Services.AddApiVersioning(options =>
             {
@@ -261,30 +261,30 @@ internal class CyretixService : BackgroundService
                     scope.Dispose();
 
                     // Resolve and cache service container objects earlier.
-                    CyretixRepository dataContext = (CyretixRepository)app.Services.GetRequiredService<ICyretixRepository>();
+                    ICyretixRepository repository = app.Services.GetRequiredService<ICyretixRepository>();
 
                     // If the machine ID determined by CYRETIX's database already exists, push the machine ID early.
                     // This way the ID will be accurate in final log statements before application shutdown.
                     // Always use uppercase for GUIDs in the database and on HTTP requests so Guid.Equals will work.
-                    if (dataContext.MachineId.HasValue)
+                    if (repository.MachineId.HasValue)
                     {
-                        GlobalLogContext.PushProperty("CyretixMachineId", dataContext.MachineId.Value);
+                        GlobalLogContext.PushProperty("CyretixMachineId", repository.MachineId.Value);
                         Log.Information("This CYRETIX instance/session is using machine ID {CyretixMachineId}.",
-                            dataContext.MachineId.Value);
+                            repository.MachineId.Value);
                     }
 
                     // Reset the shared machine ID created early in the accessor just in case the database was reset or not given to us yet.
                     ICyretixMitevexRequests cyretixHttp = app.Services.GetRequiredService<ICyretixMitevexRequests>();
-                    if (dataContext.IsInitialized)
+                    if (repository.IsInitialized)
                     {
-                        cyretixHttp.MachineId = dataContext.MachineId.Value;
+                        cyretixHttp.MachineId = repository.MachineId.Value;
                     }
 
                     // Store the machine secret so that other CYRETIX instances that sign in later can still sign MITEVEX HTTP calls.
                     // Only reset the value if it exists in the database so we do not lose the current secret.
-                    if (!string.IsNullOrWhiteSpace(dataContext.MachineSecret))
+                    if (!string.IsNullOrWhiteSpace(repository.MachineSecret))
                     {
-                        JwtSigningKeyProvider.MitevexSigningKey = dataContext.MachineSecret;
+                        JwtSigningKeyProvider.MitevexSigningKey = repository.MachineSecret;
                     }
                     
                     // Log the assembly version of CYRETIX to help the technical team identify what has been hosted.
