@@ -977,9 +977,7 @@ namespace CYRETIX.Service.Http
                             && installRequest.InstallMode == InstallMode.Uninstall
                             && installRequest.ProductId != 0) // Can be zero when uninstalling
                         {
-                            var stateStatus = _cyretixManager.SetLocalVersion(installRequest.ProductId, null);
-
-                            return stateStatus;
+                            return _cyretixManager.SetLocalVersion(installRequest.ProductId, null);
                         }
 
                         // These two install modes do not contain the file path to the installation executable
@@ -995,13 +993,13 @@ namespace CYRETIX.Service.Http
                                     return status;
                                 }
 
-                                var (installPackage, status2) = _cache.GetPackage(installRequest.PackageId!.Value, mustBeDownloaded: false);
-                                if (status2.IsErrorCode())
-                                    return status2;
+                                var (installPackage, packageStatus) = _cache.GetPackage(installRequest.PackageId!.Value, mustBeDownloaded: false);
+                                if (packageStatus.IsErrorCode())
+                                    return packageStatus;
 
-                                var (copyPackage, status3) = repo.GetInstalledInstallPackageInformation(installPackage.Product.ProductId);
-                                if (status3.IsErrorCode())
-                                    return status3;
+                                var (copyPackage, installedPackageStatus) = repo.GetInstalledInstallPackageInformation(installPackage.Product.ProductId);
+                                if (installedPackageStatus.IsErrorCode())
+                                    return installedPackageStatus;
 
                                 // Ensure FilePath is correct before attempting installation
                                 installRequest.InstallPackage = copyPackage;
@@ -1076,9 +1074,9 @@ namespace CYRETIX.Service.Http
                             return status;
 
                         // Record the new installed version if the operation succeeded
-                        var adminStatus = repo.RecordNewInstallation(installRequest.PackageId!.Value, startTime);
-                        if (adminStatus.IsSuccessStatusCode()
-                            && adminStatus != MitevexStatusCode.OK_NoAction)
+                        var recordStatus = repo.RecordNewInstallation(installRequest.PackageId!.Value, startTime);
+                        if (recordStatus.IsSuccessStatusCode()
+                            && recordStatus != MitevexStatusCode.OK_NoAction)
                         {
                             var executable = _provider.GetRequiredService<ExecutableService>();
                             _ = Task.Run(async () =>

@@ -99,8 +99,7 @@ public sealed class PackageInstallManager
                     installRequest.ProcessShutdownTimeout = _config.Installation.DefaultTimeout;
                 }
 
-                var (procedure, status2) = AipInstallerBase.GetProcedure(installRequest);
-                status = status2;
+                (var procedure, status) = AipInstallerBase.GetProcedure(installRequest);
                 if (status.IsErrorCode())
                     return status;
 
@@ -153,10 +152,10 @@ public sealed class PackageInstallManager
                 }
 
                 Log.Debug("The service is preparing to self-update to version {Version}...", installRequest.Version);
-                var (cyretixUiProcessId, status3) = await PrepareForSelfUpdateAsync(installRequest);
-                if (status3.IsErrorCode() || status3 == MitevexStatusCode.Error_Aborted)
+                var (cyretixUiProcessId, prepareStatus) = await PrepareForSelfUpdateAsync(installRequest);
+                if (prepareStatus.IsErrorCode() || prepareStatus == MitevexStatusCode.Error_Aborted)
                 {
-                    return status3;
+                    return prepareStatus;
                 }
                 else if (cyretixUiProcessId.HasValue)
                 {

@@ -483,8 +483,7 @@ public class RequestManager
             Log.Verbose("Successfully retrieved the parent network information from MITEVEX. NetworkConfiguration: {@NetworkConfiguration}", networkConfig);
 
             // Connect to CYRETIX using the network information
-            var connectStatus = await ConnectToParentAsync(networkConfig!);
-            return connectStatus;
+            return await ConnectToParentAsync(networkConfig!);
         }
         catch (Exception ex)
         {
@@ -626,7 +625,7 @@ public class RequestManager
                 return MitevexStatusCode.DownloadInProgressNotFound;
             }
 
-            var status = await this._requests.GetRemoteDownloadProgressAsync(packageId, async installProgress =>
+            return await this._requests.GetRemoteDownloadProgressAsync(packageId, async installProgress =>
             {
                 // MITEVEX will return "Success" when the download is at 100% but the install (and cache process) is still in progress on CYRETIX.
                 // We'll manually return a 206 instead to indicate package is still being worked on.
@@ -637,8 +636,6 @@ public class RequestManager
 
                 await progressCallback(installProgress);
             }, this.RequestId, this.CallerMachineId);
-            
-            return status;
         }
         catch (Exception ex)
         {
@@ -689,9 +686,8 @@ public class RequestManager
                 download.ProgressCallbacks.Add(progressCallback);
             }
 
-            // Return the status of the download (has to be awaited"
-            var status = await download.DownloadTask;
-            return status;
+            // Return the status of the download (has to be awaited)
+            return await download.DownloadTask;
         }
         catch (Exception ex)
         {
@@ -865,10 +861,10 @@ public class RequestManager
             
             // Collect product installation history from the local database
             var machineProductInstallationHistories = new List<MachineProductInstallationHistoryDto>();
-            var (outOfSyncHistories, machineInfoInstallHistoriesStatus) = repo.GetOutOfSyncInstallationHistories();
-            if (machineInfoInstallHistoriesStatus.IsErrorCode())
+            var (outOfSyncHistories, outOfSyncHistoriesStatus) = repo.GetOutOfSyncInstallationHistories();
+            if (outOfSyncHistoriesStatus.IsErrorCode())
             {
-                return (null, machineInfoInstallHistoriesStatus);
+                return (null, outOfSyncHistoriesStatus);
             }
             
             // Add information to send to the server
