@@ -109,8 +109,8 @@ public class MitevexStore
     {
         if (!_packages.TryGetValue(packageId, out var package))
             return null;
-        var i = package.Info;
-        return new InstallPackageInformationDto(i.PackageId, i.Product, i.Name, i.Description, i.Version, package.FilePath, i.CreateDateTimeUtc, i.Crc32Hash);
+        var info = package.Info;
+        return new InstallPackageInformationDto(info.PackageId, info.Product, info.Name, info.Description, info.Version, package.FilePath, info.CreateDateTimeUtc, info.Crc32Hash);
     }
 
     /// <summary>Runs a change of the state under a lock and saves it.</summary>
