@@ -71,7 +71,7 @@ public partial class AdvancedSettingsViewModel : BaseViewModel
     public AdvancedSettingsViewModel()
 	{
         #region Hostname
-        DefaultHostname = Normalize("127.0.0.1");
+        DefaultHostname = Normalize(CyretixEnvironment.Hosting.DefaultHostname);
         _hostname = _currentHostname = ValueUnlessDefault(Normalize(CyretixEnvironment.Hosting.Hostname), DefaultHostname);
         SaveHostnameCommand = new RelayCommand(() =>
         {
@@ -119,7 +119,7 @@ public partial class AdvancedSettingsViewModel : BaseViewModel
         #endregion
 
         #region TCP Port
-        DefaultTcpPort = Normalize("62110");
+        DefaultTcpPort = Normalize(CyretixEnvironment.Hosting.DefaultTcpPort.ToString());
         _tcpPort = _currentTcpPort = ValueUnlessDefault(Normalize(CyretixEnvironment.Hosting.TcpPort.ToString()), DefaultTcpPort);
         SaveTcpPortCommand = new RelayCommand(() =>
         {

@@ -33,11 +33,11 @@ public partial class DebugSettingsViewModel : BaseViewModel
         PropertyChanged += DebugSettingsViewModel_PropertyChanged;
         UpdateResetOptions();
 
-        var cyretixDefaultHostname = "127.0.0.1";
+        var cyretixDefaultHostname = CyretixEnvironment.Hosting.DefaultHostname;
         var hostname = CyretixEnvironment.Hosting.Hostname;
         Hostname = hostname == cyretixDefaultHostname ? $"{cyretixDefaultHostname} (default)" : hostname;
 
-        ushort cyretixDefaultTcpPort = 62110;
+        ushort cyretixDefaultTcpPort = CyretixEnvironment.Hosting.DefaultTcpPort;
         var tcpPort = CyretixEnvironment.Hosting.TcpPort;
         TcpPort = tcpPort == cyretixDefaultTcpPort ? $"{cyretixDefaultTcpPort} (default)" : tcpPort.ToString();
 
