@@ -31,21 +31,21 @@ namespace CYRETIX.UI.ViewModels.Tabs.TabsSettings.Configuration
             ConnectToParentWithUri = new CyretixCommand<string, object?>(
                 nameOfAction: "connecting to the CYRETIX server with a URL",
                 execute: async (parentUri, options) =>
-                    (execute: null, status: await _requests.ConnectToParentAsync(parentUri)),
+                    (null, await _requests.ConnectToParentAsync(parentUri)),
                 canExecute: (uri) => uri != null,
-                postExecutions: (e) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
+                postExecutions: (_) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
 
             ConnectToParentWithNetworkConfiguration = new CyretixCommand<NetworkConfigurationDto, object?>(
                 nameOfAction: "connecting to the CYRETIX server with it's network configuration",
                 execute: async (networkConfig, options) =>
-                    (execute: null, status: await _requests.ConnectToParentAsync(networkConfig)),
-                postExecutions: (e) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
+                    (null, await _requests.ConnectToParentAsync(networkConfig)),
+                postExecutions: (_) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
 
             ConnectToParentWithConnectionCode = new CyretixCommand<int, object?>(
                 nameOfAction: "connecting to the CYRETIX server with a connection code",
                 execute: async (connectionCode, options) =>
-                    (execute: null, status: await _requests.ConnectToParentAsync(connectionCode)),
-                postExecutions: (e) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
+                    (null, await _requests.ConnectToParentAsync(connectionCode)),
+                postExecutions: (_) => GetCyretixState.ExecuteAsync(new() { IsUserDriven = true }, null));
         }
     }
 }
