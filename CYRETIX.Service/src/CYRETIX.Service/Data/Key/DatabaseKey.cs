@@ -52,7 +52,7 @@ namespace CYRETIX.Service.Data.Key
                     context.Database.OpenConnection();
                     context.Database.CloseConnection();
                 }
-                catch (SqliteException sqliteEx) when (sqliteEx.SqliteErrorCode == 26)
+                catch (SqliteException sqliteEx) when (sqliteEx.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
                 {
                     Log.Debug(sqliteEx, $"The database could not be opened with the {(version == latestVersion ? "target" : "old")} key version {{KeyVersion}}.", version);
                     continue; // Try next key
