@@ -261,8 +261,8 @@ public sealed class CyretixRepositoryTests : IDisposable
         repo.UpsertProductVersion(new ProductVersionDto(product, Package(product, new Version(2, 0)), DateTime.UtcNow.AddDays(-1)));
         Assert.Equal(MitevexStatusCode.Ok, repo.SetManagementRules([new ProductVersionManagementDto { ClientGlobalId = 7, ProductId = 3, Version = new Version(1, 5) }]));
         Assert.Equal(new Version(1, 5), Assert.Single(repo.GetManagementRules().productVersionManagementDtos!).Version);
-        Assert.Equal(new Version(1, 0), repo.GetLatestProductVersion(3).latestPackage!.InstallPackage!.Version);
-        Assert.Equal(new Version(2, 0), repo.GetLatestProductVersion(3, applyManagementRules: false).latestPackage!.InstallPackage!.Version);
+        Assert.Equal(new Version(1, 0), repo.GetLatestProductVersion(3).latestProductVersion!.InstallPackage!.Version);
+        Assert.Equal(new Version(2, 0), repo.GetLatestProductVersion(3, applyManagementRules: false).latestProductVersion!.InstallPackage!.Version);
 
         Assert.Equal(MitevexStatusCode.Success, repo.ResetProductLicenses());
         Assert.Empty(repo.GetProductLicenses().productLicenseDtos!);

@@ -12,10 +12,6 @@ namespace CYRETIX.Service.Data
 {
     public partial class CyretixRepository : ICyretixRepository
     {
-        //***********************
-        //PUBLIC METHODS
-        //***********************
-        //***********************
         private MitevexStatusCode ReportInstallationSucceeded(CyretixDbContext db, int productId, Version version)
         {
             try

@@ -55,10 +55,10 @@ public partial class CyretixRepository : ICyretixRepository
 
             foreach ((int productId, var version) in currentVersions)
             {
-                var latestPackage = packages.FirstOrDefault(package => package.ProductId == productId && package.Version == version);
-                if (latestPackage != null)
+                var currentPackage = packages.FirstOrDefault(package => package.ProductId == productId && package.Version == version);
+                if (currentPackage != null)
                 {
-                    packages.Remove(latestPackage);
+                    packages.Remove(currentPackage);
                 }
             }
 

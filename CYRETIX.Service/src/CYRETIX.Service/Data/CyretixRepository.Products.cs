@@ -148,10 +148,10 @@ namespace CYRETIX.Service.Data {
                 Log.Verbose("CyretixRepository.UpsertProduct was called. Product: {@Product}", productDto);
                 using var upsertLockScope = _upsertLock.EnterScope(); // concurrent downloads upsert the same family and product
                 // Get the product family the product belongs to
-                var familyInsertSt = UpsertProductFamily(productDto.ProductFamily);
-                if(familyInsertSt.IsErrorCode()) {
-                    Log.Error("An error occurred while attempting to upsert the connected ProductFamily: {@ProductFamily}, Status: {Status}", productDto.ProductFamily, familyInsertSt);
-                    return familyInsertSt;
+                var familyUpsertStatus = UpsertProductFamily(productDto.ProductFamily);
+                if(familyUpsertStatus.IsErrorCode()) {
+                    Log.Error("An error occurred while attempting to upsert the connected ProductFamily: {@ProductFamily}, Status: {Status}", productDto.ProductFamily, familyUpsertStatus);
+                    return familyUpsertStatus;
                 }
                 // Create the database context
                 using var scope = _provider.CreateScope();
@@ -287,9 +287,7 @@ namespace CYRETIX.Service.Data {
                     Log.Error(dbInsertExc, "An error occurred while attempting to insert a DBO into the database. ProductVersion: {@ProductVersion}", new { versionDbo.Id, versionDbo.InstalledVersion });
                     return MitevexStatusCode.StatusDatabaseUpdateError;
                 }
-                productGetStatus = ReportInstallationSucceeded(db, productId, version);
-                productGetStatus.IsErrorCode();
-                return productGetStatus;
+                return ReportInstallationSucceeded(db, productId, version);
             }
             catch(Exception e) {
                 Log.Error(e, "An error occurred while attempting to update the installed version of a product. ProductId: {ProductId}, Version: {Version}", productId, version);
@@ -347,14 +345,14 @@ namespace CYRETIX.Service.Data {
             try {
                 Log.Verbose("CyretixRepository.ResetProducts was called.");
                 // Reset install package cache
-                var installPkgResetStatus = ResetInstallPackageInformation();
-                if(installPkgResetStatus.IsErrorCode()) {
-                    return installPkgResetStatus;
+                var resetStatus = ResetInstallPackageInformation();
+                if(resetStatus.IsErrorCode()) {
+                    return resetStatus;
                 }
                 // Reset the product licenses
-                installPkgResetStatus = ResetProductLicenses();
-                if(installPkgResetStatus.IsErrorCode()) {
-                    return installPkgResetStatus;
+                resetStatus = ResetProductLicenses();
+                if(resetStatus.IsErrorCode()) {
+                    return resetStatus;
                 }
                 // Create a database context
                 using var scope = _provider.CreateScope();

@@ -83,7 +83,7 @@ namespace CYRETIX.Service.Data.Interfaces
         MitevexStatusCode UpsertProductVersion(ProductVersionDto productVersion);
         (ProductVersionDto? productVersion, MitevexStatusCode statusCode) GetProductVersion(int productId, Guid packageId);
         (ProductVersionDto? productVersion, MitevexStatusCode statusCode) GetProductVersion(int productId, Version version);
-        (ProductVersionDto? latestPackage, MitevexStatusCode statusCode) GetLatestProductVersion(int productId, bool applyManagementRules = true);
+        (ProductVersionDto? latestProductVersion, MitevexStatusCode statusCode) GetLatestProductVersion(int productId, bool applyManagementRules = true);
 
         // PRODUCT LICENSES VALIDATION
         MitevexStatusCode SetLicenseValidationMaps(IEnumerable<LicenseValidationMapDto> licenseValidationMapDtos);
