@@ -52,11 +52,11 @@ namespace CYRETIX.Service.Data
             {
                 var filePath = CacheManager.GetCacheFilePath(packageInfo);
 
-                var dirs = Path.GetDirectoryName(filePath)!;
+                var directory = Path.GetDirectoryName(filePath)!;
 
-                if (!Directory.Exists(dirs))
+                if (!Directory.Exists(directory))
                 {
-                    Directory.CreateDirectory(dirs);
+                    Directory.CreateDirectory(directory);
                 }
 
                 entry.stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);

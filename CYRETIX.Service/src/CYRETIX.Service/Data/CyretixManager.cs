@@ -336,9 +336,7 @@ public class CyretixManager
 
             if (installRequest.SuppressAppExitNotification)
             {
-                var status = await installManager.InstallTask;
-
-                return status;
+                return await installManager.InstallTask;
             }
             else if (callingProductId == installRequest.ProductId)
             {

@@ -17,24 +17,24 @@ namespace CYRETIX.Service.Data
 
         public MachineInformationDto GetLocalMachineInfo()
         {
-            ICyretixRepository env = _provider.GetRequiredService<ICyretixRepository>();
+            ICyretixRepository cyretixRepository = _provider.GetRequiredService<ICyretixRepository>();
 
             return new MachineInformationDto
             (
-                machineId: env.MachineId,
-                cyretixRole: env.CyretixRole,
-                cyretixParentMachineId: env.LocalMachineInfo?.CyretixParentMachineId,
-                lastSyncDateTimeUtc: env.LocalMachineInfo?.LastSyncDateTimeUtc,
+                machineId: cyretixRepository.MachineId,
+                cyretixRole: cyretixRepository.CyretixRole,
+                cyretixParentMachineId: cyretixRepository.LocalMachineInfo?.CyretixParentMachineId,
+                lastSyncDateTimeUtc: cyretixRepository.LocalMachineInfo?.LastSyncDateTimeUtc,
                 hardwareInformation: HardwareInfoProvider.LocalHardwareInfo
             );
         }
 
         public NetworkConfigurationDto GetLocalNetworkInfo()
         {
-            ICyretixRepository env = _provider.GetRequiredService<ICyretixRepository>();
+            ICyretixRepository cyretixRepository = _provider.GetRequiredService<ICyretixRepository>();
 
             NetworkConfigurationDto network = HardwareInfoProvider.GetLocalNetworkInfo();
-            network.MachineId = env.MachineId;
+            network.MachineId = cyretixRepository.MachineId;
 
             return network;
         }
