@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Serilog;
-using Braretec.Common;
 using MITEVEX.Common.Authentication;
 
 namespace CYRETIX.Service.Data;

@@ -18,7 +18,6 @@ using CYRETIX.Service.Authentication;
 using CYRETIX.Service.Configuration;
 using CYRETIX.Service.Data;
 using CYRETIX.Service.Data.Interfaces;
-using Braretec.Common;
 using Asp.Versioning;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

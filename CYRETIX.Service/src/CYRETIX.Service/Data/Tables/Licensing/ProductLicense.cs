@@ -1,4 +1,3 @@
-using Braretec.Common.Commons;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
